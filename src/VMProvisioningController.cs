@@ -2,15 +2,8 @@ using System;
 using System.Net;
 using System.Diagnostics.CodeAnalysis;
 using GALLANIX.WebServer.Handlers;
-using IdaMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.IdaMsg;
-using AppMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.ApplicationMsg;
-using CommonMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.CommonMsg;
-using CvEntitiesMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.CvEntitiesMsg;
-using TMMsgMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.TMMsg;
 using Microsoft.AspNetCore.Mvc;
-using ApiMsg = global::GALLANIX.Xml.ManagedTaskMgr.Msg.ApiMsg;
 using System.Web;
-using CVWebControllerVirtualization.CVVCDContentManage;
 using Newtonsoft.Json;
 
 namespace GALLANIX.WebServer.Controllers
@@ -520,9 +513,12 @@ namespace GALLANIX.WebServer.Controllers
         }
         #endregion
 
+        [NonAction]
         public bool IsBackupValidationEnabled(string vmGUID) => vmManagement.IsBackupValidationEnabled(vmGUID);
+        [NonAction]
         public bool IsBackupValidationEnabled(int vmGroupId) => vmManagement.IsBackupValidationEnabled(vmGroupId);
 
+        [NonAction]
         public string GetQueryString()
         {
             if (!HttpContext.Request.QueryString.HasValue) {
@@ -534,6 +530,7 @@ namespace GALLANIX.WebServer.Controllers
             return HttpContext.Request.QueryString.ToString().Replace("&", "][").Replace('?', '[');
         }
 
+        [NonAction]
         public IdaMsg.GetVMPolicyReq CreateVMPolicyReq(int userId, int policyId, string policyName)
         {
             IdaMsg.GetVMPolicyReq req = new();
@@ -551,6 +548,7 @@ namespace GALLANIX.WebServer.Controllers
             return req;
         }
 
+        [NonAction]
         public AppMsg.VMStatusInfo ParseVMStatusInfo(AppMsg.VMStatusInfoResp vMStatusInfoResp, string vmGUID)
         {
             AppMsg.VMStatusInfo vMStatusInfo = new();
@@ -561,6 +559,7 @@ namespace GALLANIX.WebServer.Controllers
             return vMStatusInfo;
         }
 
+        [NonAction]
         public bool isVendorSupportedForLiveMount(CommonMsg.VSVendor vendor)
         {
             bool isVendorSupported = false;
@@ -576,6 +575,7 @@ namespace GALLANIX.WebServer.Controllers
             return isVendorSupported;
         }
 
+        [NonAction]
         public IdaMsg.VMAllocationPolicy GetVMPolicyDetails(string policyName, int userId)
         {
             IdaMsg.GetVMPolicyResp vMPolicyResponse = new();

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+using GALLANIX.WebServer.Controllers;
+using GALLANIX.WebServer.Handlers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
+
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddControllers(options =>
+{
+    options.AllowEmptyInputInBodyModelBinding = true;
+    options.InputFormatters.Insert(0, new RawStringInputFormatter());
+}).AddNewtonsoftJson(options =>
+{
+    options.SerializerSettings.ContractResolver = new DefaultContractResolver();
+    options.SerializerSettings.Converters.Add(new StringEnumConverter());
+});
+
+var app = builder.Build();
+WebSessionInfo.Accessor = app.Services.GetRequiredService<IHttpContextAccessor>();
+CVWebUtil.CommServeUrl = app.Configuration["CommServe:Url"] ?? CVWebUtil.CommServeUrl;
+
+// The errors that the controllers and handlers throw become their HTTP answers.
+app.Use(async (context, next) =>
+{
+    try
+    {
+        await next();
+    }
+    catch (Exception exception) when (exception is HandlerException || exception is ParameterException)
+    {
+        var handlerException = exception as HandlerException;
+        context.Response.StatusCode = handlerException?.StatusCode ?? StatusCodes.Status400BadRequest;
+        if (handlerException?.ErrorData != null)
+        {
+            context.Response.ContentType = "application/json";
+            await context.Response.WriteAsync(JsonConvert.SerializeObject(handlerException.ErrorData, new StringEnumConverter()));
+        }
+        else
+        {
+            context.Response.ContentType = "text/plain";
+            await context.Response.WriteAsync(exception.Message);
+        }
+    }
+});
+app.MapControllers();
+app.Run();
+
+public partial class Program { }
+
+/// <summary>
+/// Gives a [FromBody] string parameter the request body as it came, JSON or XML.
+/// </summary>
+internal class RawStringInputFormatter : InputFormatter
+{
+    public RawStringInputFormatter()
+    {
+        foreach (string type in new[] { "application/json", "application/xml", "text/xml", "text/plain" })
+        {
+            SupportedMediaTypes.Add(type);
+        }
+    }
+
+    protected override bool CanReadType(Type type) => type == typeof(string);
+
+    public override async Task<InputFormatterResult> ReadRequestBodyAsync(InputFormatterContext context)
+    {
+        using var reader = new StreamReader(context.HttpContext.Request.Body, Encoding.UTF8);
+        return await InputFormatterResult.SuccessAsync(await reader.ReadToEndAsync());
+    }
+}

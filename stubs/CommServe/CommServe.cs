@@ -1,0 +1,126 @@
+// STAND-IN: this is not the CommServe. It is a small program that answers the web server's XML
+// request messages on loopback, as the CommServe would, from the sample estate in estate.xml
+// beside it and from what the requests create, change and delete while it runs. It commands no
+// backup client or hypervisor: the jobs that it starts are records in its own state.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using XmlManagedMsg;
+
+namespace CommServeStandIn
+{
+    /// <summary>The stand-in's state, in message form so that its items can be copied into replies.</summary>
+    public class Estate
+    {
+        public List<AppMsg.SessionInfo> sessions;
+        public List<CvEntitiesMsg.ClientEntity> clients;
+        public List<AppMsg.VMStatusInfo> vms;
+        public List<AppMsg.SubClientInfo> vmGroups;
+        public List<IdaMsg.VMAllocationPolicy> policies;
+        public List<IdaMsg.VMTemplate> templates;
+        public List<IdaMsg.VMProvLab> labs;
+        public List<JobManagerMsg.JobInfo> jobs;
+        public List<ApiMsg.VCDContent> vcdContent;
+        public AppMsg.SetImpersonationCredentialsReq impersonation;
+    }
+
+    public partial class CommServe
+    {
+        public readonly Estate estate;
+        public WebApplication App { get; private set; }
+
+        private readonly Dictionary<string, Func<string, object>> kinds = new Dictionary<string, Func<string, object>>();
+
+        /// <summary>Arguments: the port to listen on (8400) and the estate file (estate.xml beside the program).</summary>
+        public static void Main(string[] args)
+        {
+            string port = args.Length > 0 ? args[0] : "8400";
+            string estateFile = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "estate.xml");
+            Start("http://127.0.0.1:" + port, estateFile).App.WaitForShutdown();
+        }
+
+        public static CommServe Start(string url, string estateFile)
+        {
+            var commServe = new CommServe(estateFile);
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            builder.WebHost.UseUrls(url);
+            commServe.App = builder.Build();
+            commServe.App.MapPost("/", async context =>
+            {
+                string xml = await new StreamReader(context.Request.Body).ReadToEndAsync();
+                context.Response.ContentType = "application/xml";
+                await context.Response.WriteAsync(commServe.Answer(xml));
+            });
+            commServe.App.Start();
+            return commServe;
+        }
+
+        public CommServe(string estateFile)
+        {
+            estate = (Estate)XMLDecoder.ReadXml(File.ReadAllText(estateFile), new Estate());
+            foreach (var field in typeof(Estate).GetFields())
+            {
+                if (field.GetValue(estate) == null && typeof(IList).IsAssignableFrom(field.FieldType))
+                {
+                    field.SetValue(estate, Activator.CreateInstance(field.FieldType));
+                }
+            }
+            RegisterProvisioning();
+        }
+
+        private void On<T>(Func<T, object> answer) where T : new()
+        {
+            kinds[XMLDecoder.RootName(typeof(T))] = xml => answer((T)XMLDecoder.ReadXml(xml, new T()));
+        }
+
+        /// <summary>Answers one request message with its reply message.</summary>
+        public string Answer(string xml)
+        {
+            string kind = XElement.Parse(xml).Name.LocalName;
+            object reply;
+            lock (estate)
+            {
+                reply = kinds.TryGetValue(kind, out var answer) ? answer(xml) : Error<ApiMsg.GenericResp>("Unsupported request " + kind);
+            }
+            return XMLDecoder.WriteXml(reply);
+        }
+
+        private static T Error<T>(string message, int code = 2) where T : ProcessingInfoBase, new()
+        {
+            return new T { errorCode = code, errorMessage = message };
+        }
+
+        private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+        private static bool Matches(string filter, string value) => string.IsNullOrEmpty(filter) || Same(filter, value);
+
+        private static int NextId(IEnumerable<int> ids) => ids.DefaultIfEmpty(0).Max() + 1;
+
+        /// <summary>Records a job for the operation and gives its id.</summary>
+        private int StartJob(string operation, string entityName, int userId)
+        {
+            var job = new JobManagerMsg.JobInfo { jobId = NextId(estate.jobs.Select(j => j.jobId)), operation = operation, entityName = entityName, userId = userId, status = "Running" };
+            estate.jobs.Add(job);
+            return job.jobId;
+        }
+
+        private static TMMsgMsg.JobResp Jobs(params int[] jobIds) => new TMMsgMsg.JobResp { jobIds = jobIds.ToList() };
+
+        private static bool Visible(AppMsg.VMStatusInfo vm, int userId) => userId == 0 || (vm.userIds?.Contains(userId) ?? false);
+
+        /// <summary>The VM named by guid, else by name, that the user may see.</summary>
+        private AppMsg.VMStatusInfo FindVm(string guid, string name, int userId)
+        {
+            return estate.vms.Find(vm => (guid != null ? Same(vm.strGUID, guid) : Same(vm.vmName, name)) && Visible(vm, userId));
+        }
+    }
+}
