@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GALLANIX.WebServer.Controllers;
 using GALLANIX.WebServer.Handlers;
+using GALLANIX.WebServer.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Formatters;
@@ -25,7 +26,14 @@ builder.Services.AddControllers(options =>
     options.SerializerSettings.Converters.Add(new StringEnumConverter());
 });
 
+// The CommServe database, read by the database contexts.
+string ConnectionString(IServiceProvider provider) => provider.GetRequiredService<IConfiguration>().GetConnectionString("CommServe");
+builder.Services.AddSingleton<ICVIDAEntityDbContext>(provider => new CVIDAEntityDbContext(ConnectionString(provider)));
+builder.Services.AddSingleton<ICVReplicationDbContext>(provider => new CVReplicationDbContext(ConnectionString(provider)));
+builder.Services.AddSingleton<IVirtualizationDbContext>(provider => new VirtualizationDbContext(ConnectionString(provider)));
+
 var app = builder.Build();
+DbRows.ApplySchema(ConnectionString(app.Services));
 WebSessionInfo.Accessor = app.Services.GetRequiredService<IHttpContextAccessor>();
 CVWebUtil.CommServeUrl = app.Configuration["CommServe:Url"] ?? CVWebUtil.CommServeUrl;
 
@@ -36,14 +44,15 @@ app.Use(async (context, next) =>
     {
         await next();
     }
-    catch (Exception exception) when (exception is HandlerException || exception is ParameterException)
+    catch (Exception exception) when (exception is HandlerException || exception is ParameterException || exception is CVDBException)
     {
         var handlerException = exception as HandlerException;
-        context.Response.StatusCode = handlerException?.StatusCode ?? StatusCodes.Status400BadRequest;
-        if (handlerException?.ErrorData != null)
+        object data = handlerException?.ErrorData ?? (exception as CVDBException)?.ErrorData;
+        context.Response.StatusCode = exception is ParameterException ? StatusCodes.Status400BadRequest : handlerException?.StatusCode ?? StatusCodes.Status500InternalServerError;
+        if (data != null)
         {
             context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(JsonConvert.SerializeObject(handlerException.ErrorData, new StringEnumConverter()));
+            await context.Response.WriteAsync(JsonConvert.SerializeObject(data, new StringEnumConverter()));
         }
         else
         {

@@ -632,7 +632,7 @@ namespace GALLANIX.WebServer.Controllers
           listRepMonitorDetails.Add(repDetail);
         }
       }
-      else
+      else if (replicationGroupType != TMMsgMsg.ReplicationType.VmReplication)
       {
         var message = "Invalid applicationId or replicationtype";
         return StatusCode((int)HttpStatusCode.NotFound, new CVApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
@@ -1115,33 +1115,29 @@ namespace GALLANIX.WebServer.Controllers
     [HttpPost("ReplicationGroups/{replicationGroupId}/Action/Failback")]
     public IActionResult FailbackReplicationGroup(int replicationGroupId)
     {
-      Logger.Write(Severity.Info, $"Placeholder failback action for replication group: {replicationGroupId}");
-      object result = null;
-      return Ok(result);
+      Logger.Write(Severity.Info, $"Failback action for replication group: {replicationGroupId}");
+      return FailbackReplicationGroup(replicationGroupId.ToString());
     }
 
     [HttpPost("ReplicationGroups/{replicationGroupId}/Action/PlannedFailover")]
     public IActionResult PlannedFailoverReplicationGroup(int replicationGroupId)
     {
-      Logger.Write(Severity.Info, $"Placeholder PlannedFailover action for replication group: {replicationGroupId}");
-      object result = null;
-      return Ok(result);
+      Logger.Write(Severity.Info, $"PlannedFailover action for replication group: {replicationGroupId}");
+      return PlannedFailoverReplicationGroup(replicationGroupId.ToString());
     }
 
     [HttpPost("ReplicationGroups/{replicationGroupId}/Action/UnplannedFailover")]
     public IActionResult UnplannedFailoverReplicationGroup(int replicationGroupId)
     {
-      Logger.Write(Severity.Info, $"Placeholder UnplannedFailover action for replication group: {replicationGroupId}");
-      object result = null;
-      return Ok(result);
+      Logger.Write(Severity.Info, $"UnplannedFailover action for replication group: {replicationGroupId}");
+      return UnplannedFailoverReplicationGroup(replicationGroupId.ToString());
     }
 
     [HttpPost("ReplicationGroups/{replicationGroupId}/Action/TestBoot")]
     public IActionResult TestBootReplicationGroup(int replicationGroupId)
     {
-      Logger.Write(Severity.Info, $"Placeholder TestBoot action for replication group: {replicationGroupId}");
-      object result = null;
-      return Ok(result);
+      Logger.Write(Severity.Info, $"TestBoot action for replication group: {replicationGroupId}");
+      return TestBootReplicationGroup(replicationGroupId.ToString());
     }
 
     [HttpDelete("ReplicationGroups/{replicationGroupId}")]
@@ -1226,6 +1222,7 @@ namespace GALLANIX.WebServer.Controllers
 
       return Ok(procInfo);
     }
+    [NonAction]
     public CVControllerBase.ContentMessageType GetMsgTypeFromHeader(string key)
     {
       var keyType = GetConvertHeaderValue<string>(key, "GetMsgTypeFromHeader");
@@ -1247,6 +1244,7 @@ namespace GALLANIX.WebServer.Controllers
 
       return CVControllerBase.ContentMessageType.JsonType;
     }
+    [NonAction]
     public string GetReqMessage(string reqXML)
     {
       // The format is read from the Content-Type request header, not from the body.

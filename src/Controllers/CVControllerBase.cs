@@ -27,7 +27,8 @@ namespace GALLANIX.WebServer.Controllers
 
         private string FindParameter(string name)
         {
-            if (Request.RouteValues.TryGetValue(name, out object routeValue) && routeValue != null)
+            // The action's own route values (its action and controller names) are not parameters.
+            if (!ControllerContext.ActionDescriptor.RouteValues.ContainsKey(name) && Request.RouteValues.TryGetValue(name, out object routeValue) && routeValue != null)
             {
                 return routeValue.ToString();
             }

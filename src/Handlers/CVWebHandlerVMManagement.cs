@@ -7,7 +7,7 @@ namespace GALLANIX.WebServer.Handlers
     /// Virtual machine management: each call builds the CommServe request from its arguments,
     /// sends it and returns the decoded reply.
     /// </summary>
-    public class CVWebHandlerVMManagement
+    public partial class CVWebHandlerVMManagement
     {
         private static CvEntitiesMsg.UserEntity User(int userId) => new CvEntitiesMsg.UserEntity { userId = userId };
 

@@ -23,6 +23,10 @@ namespace GALLANIX.WebServer.Handlers
         /// </summary>
         public static T Send<T>(object request) where T : new()
         {
+            if (request == null)
+            {
+                throw new ParameterException("The request message is missing");
+            }
             using var content = new StringContent(XMLDecoder.WriteXml(request), Encoding.UTF8, "application/xml");
             using HttpResponseMessage response = client.PostAsync(CommServeUrl, content).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();

@@ -20,3 +20,40 @@ namespace ApiMsg
 
     public class VCDMetadata { public int clientId; public string name; public List<VCDMetadataEntry> metadata; }
 }
+
+namespace ApiMsg
+{
+    public enum ReplicationGroupOpType { PlannedFailover, UnplannedFailover, TestBootVM, UndoFailover, Failback, Enable, Disable, Delete }
+
+    public class ReplicationGroup
+    {
+        public int replicationGroupId; public string replicationGroupName;
+        public TMMsgMsg.ReplicationType type;
+        public int applicationId; public int appGroupId; public int taskId;
+        public int sourceClientId; public int destinationClientId;
+        public bool enabled; public string state;
+    }
+
+    public class GetReplicationGroupsReq { public CvEntitiesMsg.UserEntity user; public int replicationGroupId; }
+
+    public class GetReplicationGroupsResp : ProcessingInfoBase { public List<ReplicationGroup> replicationGroups; }
+
+    public class CreateReplicationGroupReq { public CvEntitiesMsg.UserEntity user; public string replicationGroupName; public int appGroupId; public int sourceClientId; public int destinationClientId; }
+
+    public class ModifyReplicationGroupReq { public CvEntitiesMsg.UserEntity user; public int replicationGroupId; public string replicationGroupName; public int destinationClientId; }
+
+    /// <summary>An action on a replication group; the failover actions start a job.</summary>
+    public class ReplicationGroupOperationReq { public CvEntitiesMsg.UserEntity user; public int replicationGroupId; public ReplicationGroupOpType opType; public int recoveryPointTime; }
+
+    public class GetArrayReplicationEntities
+    {
+        public int copyId;
+        public CvEntitiesMsg.SubClientEntity subclient;
+        public CvEntitiesMsg.ClientEntity source;
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
+    }
+
+    public class ArrayReplicationEntity { public int id; public int subclientId; public int copyId; public int clientId; public string clientName; public string arrayName; public string volumeName; public string replicaVolumeName; }
+
+    public class GetArrayReplicationEntitiesResp : ProcessingInfoBase { public List<ArrayReplicationEntity> entities; }
+}

@@ -30,6 +30,20 @@ namespace CommServeStandIn
         public List<JobManagerMsg.JobInfo> jobs;
         public List<ApiMsg.VCDContent> vcdContent;
         public AppMsg.SetImpersonationCredentialsReq impersonation;
+
+        // Loaded into the CommServe database at start, where the web server's contexts read them.
+        public List<CvEntitiesMsg.SubClientEntity> subclients;
+        public List<AppMsg.VSAReplicationInfo> vsaPairs;
+        public List<AppMsg.LiveSyncReplicationInfo> liveSyncPairs;
+        public List<BlockReplicationMsg.BlockReplicationInfo> blrPairs;
+        public List<ApiMsg.ReplicationGroup> replicationGroups;
+        public List<ApiMsg.ArrayReplicationEntity> arrayEntities;
+
+        public List<BlockReplicationMsg.BLRBootInfo> blrBoots;
+        public List<BlockReplicationMsg.VmScaleInfo> vmScales;
+        public List<BlockReplicationMsg.ReplicationStatistics> statistics;
+        public List<CvEntitiesMsg.ClientEntity> blrClients;
+        public List<EVGuiMsg.RPStore> rpStores;
     }
 
     public partial class CommServe
@@ -37,19 +51,24 @@ namespace CommServeStandIn
         public readonly Estate estate;
         public WebApplication App { get; private set; }
 
+        private readonly string connectionString;
         private readonly Dictionary<string, Func<string, object>> kinds = new Dictionary<string, Func<string, object>>();
 
-        /// <summary>Arguments: the port to listen on (8400) and the estate file (estate.xml beside the program).</summary>
+        /// <summary>
+        /// Arguments: the port to listen on (8400), the CommServe database file (commserve.db) and
+        /// the estate file (estate.xml beside the program).
+        /// </summary>
         public static void Main(string[] args)
         {
             string port = args.Length > 0 ? args[0] : "8400";
-            string estateFile = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "estate.xml");
-            Start("http://127.0.0.1:" + port, estateFile).App.WaitForShutdown();
+            string databaseFile = args.Length > 1 ? args[1] : "commserve.db";
+            string estateFile = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "estate.xml");
+            Start("http://127.0.0.1:" + port, estateFile, databaseFile).App.WaitForShutdown();
         }
 
-        public static CommServe Start(string url, string estateFile)
+        public static CommServe Start(string url, string estateFile, string databaseFile)
         {
-            var commServe = new CommServe(estateFile);
+            var commServe = new CommServe(estateFile, databaseFile);
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.WebHost.UseUrls(url);
@@ -64,8 +83,9 @@ namespace CommServeStandIn
             return commServe;
         }
 
-        public CommServe(string estateFile)
+        public CommServe(string estateFile, string databaseFile)
         {
+            connectionString = "Data Source=" + databaseFile;
             estate = (Estate)XMLDecoder.ReadXml(File.ReadAllText(estateFile), new Estate());
             foreach (var field in typeof(Estate).GetFields())
             {
@@ -74,7 +94,9 @@ namespace CommServeStandIn
                     field.SetValue(estate, Activator.CreateInstance(field.FieldType));
                 }
             }
+            LoadDatabase();
             RegisterProvisioning();
+            RegisterReplication();
         }
 
         private void On<T>(Func<T, object> answer) where T : new()

@@ -27,8 +27,9 @@ namespace GALLANIX.WebServer.Tests
             listener.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            CommServe = CommServe.Start(url, Path.Combine(AppContext.BaseDirectory, "estate.xml"));
-            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder.UseSetting("CommServe:Url", url));
+            CommServe = CommServe.Start(url, Path.Combine(AppContext.BaseDirectory, "estate.xml"), DatabaseFile);
+            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder
+                .UseSetting("CommServe:Url", url).UseSetting("ConnectionStrings:CommServe", "Data Source=" + DatabaseFile));
         }
 
         /// <summary>Sends a request with the session's token and gives the status and the body as JSON (or a string).</summary>
