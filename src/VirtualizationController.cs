@@ -33,7 +33,7 @@ namespace GALLANIX.WebServer.Controllers
             string userName = String.Empty;
             // The user and locale are captured once, when the controller is built, and are passed
             // on to every handler call below.
-            WebSessionInfo.GetLoggedInUserInfo(ref sessionId, ref userId, ref userName);
+            WebSessionInfo.GetLoggedInUserInfo(out sessionId, out userId, out userName);
             this.LoggedInUserId = userId;
             this.CurrentLocaleId = (int)WebSessionInfo.LocaleId;
         }
@@ -55,7 +55,7 @@ namespace GALLANIX.WebServer.Controllers
             //if not specified or defaults to empty, we wont pass so set as Failover
             TMMsgMsg.DROrchestrationType drOrchestrationType = TMMsgMsg.DROrchestrationType.dr_failover;
             object resp;
-            if (vmOperationRequest.isfailoverTypeSet)
+            if (vmOperationRequest?.isfailoverTypeSet == true)
             {
                 TMMsgMsg.VMOperationType type;
 

@@ -44,7 +44,7 @@ namespace GALLANIX.WebServer.Controllers
         {
             try
             {
-                return CVWebUtil.ConvertTo<T>(value);
+                return CVWebUtil.ConvertToType<T>(value);
             }
             catch (Exception)
             {

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace GALLANIX.WebServer.Handlers
 {
     /// <summary>
@@ -9,6 +13,14 @@ namespace GALLANIX.WebServer.Handlers
         {
             var req = new AppMsg.GetSubClientPropertiesRequest { association = association, user = new CvEntitiesMsg.UserEntity { userId = userId } };
             return CVWebUtil.Send<AppMsg.GetSubClientPropertiesResponse>(req);
+        }
+
+        /// <summary>The subclients of the request's client that match the entity-cache filters.</summary>
+        public AppMsg.GetSubClientPropertiesResponse GetAllSubclientsForClient(AppMsg.GetSubClientPropertiesRequest request, int userId, int localeId, Dictionary<string, object> filters)
+        {
+            request.user = new CvEntitiesMsg.UserEntity { userId = userId };
+            request.filters = filters?.Select(f => new CvEntitiesMsg.NameValue { name = f.Key, value = Convert.ToString(f.Value) }).ToList();
+            return CVWebUtil.Send<AppMsg.GetSubClientPropertiesResponse>(request);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace GALLANIX.WebServer.Handlers
         /// <summary>
         /// Converts a request value: enums by name or number, bool, numbers and DateTime.
         /// </summary>
-        public static T ConvertTo<T>(string value)
+        public static T ConvertToType<T>(string value)
         {
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
             if (type.IsEnum)

@@ -23,7 +23,62 @@ namespace ApiMsg
 
 namespace ApiMsg
 {
-    public enum ReplicationGroupOpType { PlannedFailover, UnplannedFailover, TestBootVM, UndoFailover, Failback, Enable, Disable, Delete }
+    public enum ReplicationGroupOpType { PlannedFailover, UnplannedFailover, TestBootVM, UndoFailover, Failback, Enable, Disable, Delete, Replicate }
+
+    public class DRVMOperationRequest
+    {
+        public string failoverType; public bool powerOnVM;
+        public bool isfailoverTypeSet => failoverType != null;
+    }
+
+    /// <summary>A full VM restore; inPlaceRestore null means the route's default.</summary>
+    public class VMRestoreReq { public bool? inPlaceRestore; public string newName; public int destinationClientId; public string destinationPath; public List<string> paths; }
+
+    /// <summary>The restore job that a VMRestoreReq asks for, on a VM or a VM group.</summary>
+    public class VMRestoreJobReq { public VMRestoreReq restore; public string vmGuid; public int vmGroupId; public bool inPlace, fileLevel, diskBrowse; }
+
+    /// <summary>A VM group (subclient) of a hypervisor; null members are left as they are on update.</summary>
+    public class VMGroupReq { public string vmGroupName; public int clientId; public string clientName; public bool? backupValidationEnabled; public string planName; }
+
+    public class VCloudHypervisorContent { public int vmGroupId; public string vmGroupName; public List<string> content; }
+
+    public class CreateVsaClientReq
+    {
+        public string clientName, vendor, hostname, username, password;
+        public List<string> clients = new List<string>(), clientGroups = new List<string>();
+    }
+
+    /// <summary>The hypervisor settings to change; members left out stay as they are.</summary>
+    public class UpdateHyperVisorDetailsReq { public string hostname, username, password; public List<string> clients; }
+
+    public class GetVSAClientsAndClientGroups
+    {
+        public List<CvEntitiesMsg.ClientEntity> clients;
+        public List<CvEntitiesMsg.ClientGroupEntity> clientGroups;
+    }
+
+    /// <summary>A DR group (virtual application) of VMs that fail over together.</summary>
+    public class VirtualApp
+    {
+        public int drGroupId; public string name, description;
+        public IdaMsg.VAppOperation operationType;
+        public int sourceClientId; public bool autoFailoverEnabled;
+        public List<string> vmGuids;
+    }
+
+    public class VirtualAppReq { public int drGroupId; public VirtualApp vApp; public bool delete; }
+
+    public class GetDRGroupsReq { public int drGroupId; public bool advanced; public IdaMsg.VAppOperation operationType; }
+
+    public class GetDRGroupsResp : ProcessingInfoBase { public List<VirtualApp> drGroups; }
+
+    public class DRGroupClientListReq { public int sourceClientId; public int entityType; public int entityId; }
+
+    public class DRGroupJobStatsReq { public int jobId; public int drGroupId; public int replicationId; public int clientId; }
+
+    public enum AutoFailoverOperation { ENABLE, DISABLE, FAILOVER }
+
+    public class AutoFailoverOpReq { public int drGroupId; public AutoFailoverOperation operation; }
 
     public class ReplicationGroup
     {

@@ -16,22 +16,112 @@ namespace AppMsg
     {
         public string strGUID; public string vmName;
         public CommonMsg.VSVendor vendor;
-        public int clientId; public int vmGroupId;
+        public int clientId; public int pseudoClientId; public int vmGroupId; public int companyId;
         public VmStatusEnum vmStatus;
-        public bool backupValidationEnabled;
+        public long lastBackupTime;
+        public bool backupValidationEnabled, isDeleted;
+        public string toolsStatus, planName;
         public List<int> userIds;
         public List<IdaMsg.VMLiveMount> activeMounts;
+        public List<IdaMsg.VMDisk> disks;
+        public List<IdaMsg.VMNic> nics;
+        public List<IdaMsg.VMSnapshot> snapshots;
+        public List<IdaMsg.GuestFile> guestFiles;
     }
 
-    public class VMStatusInfoReq { public CvEntitiesMsg.UserEntity user; public string vmGuid; }
+    /// <summary>One VM by guid, else the VMs of a hypervisor (pseudo client) or VM group, by status and backup time.</summary>
+    public class VMStatusInfoReq
+    {
+        public CvEntitiesMsg.UserEntity user; public string vmGuid;
+        public int pseudoClientId, vmGroupId;
+        public ListPropertyLevels propertyLevel; public VmStatusEnum status;
+        public long fromTime, toTime;
+        public bool includeDeleted, referCurrentState;
+    }
+
+    /// <summary>The VMs in the entity cache whose members have the filters' values.</summary>
+    public class VMEntityCacheReq { public CommonMsg.VSVendor vendor; public List<CvEntitiesMsg.NameValue> filters; }
+
+    /// <summary>The VMs of a hypervisor (pseudo client).</summary>
+    public class VSPseudoClientInventoryReq { public int pseudoClientId; }
+
+    public enum VMInfoColumn { vmInfoColumnAny, vmInfoColumnName, vmInfoColumnStatus, vmInfoColumnLastBackupTime, vmInfoColumnVendor }
+
+    public enum ClientType { client, virtualServer }
+
+    public class MemberServer { public CvEntitiesMsg.GenericEntity client; }
+
+    public class MemberServers { public List<MemberServer> memberServers; }
+
+    public class VMWareVendor { public CommonMsg.UserPassword virtualCenter; public string vcenterHostName; }
+
+    public class HyperV { public CommonMsg.UserPassword credentials; public string serverName; }
+
+    public class VirtualServerInstance
+    {
+        public CommonMsg.VSVendor vsInstanceType;
+        public MemberServers associatedClients;
+        public VMWareVendor vmwareVendor;
+        public HyperV hyperV;
+    }
+
+    public class VirtualServerPseudoClientProperties { public VirtualServerInstance virtualServerInstanceInfo; }
+
+    public class PseudoClientsInfo { public ClientType clientType; public VirtualServerPseudoClientProperties virtualServerClientProperties; }
+
+    public class CreatePseudoClientRequest { public CvEntitiesMsg.GenericEntity entity; public PseudoClientsInfo clientInfo; }
+
+    public class CreatePseudoClientResponse : ProcessingInfoBase { public CvEntitiesMsg.ClientEntity entity; }
+
+    /// <summary>A hypervisor: a virtualization client (pseudo client) with its instance and access nodes.</summary>
+    public class VSPseudoClient
+    {
+        public int clientId; public string clientName; public int instanceId; public int companyId;
+        public CommonMsg.VSVendor vendor; public string hostName, userName, password;
+        public List<CvEntitiesMsg.ClientEntity> proxies;
+        public List<int> permissionIds;
+        public List<EVGuiMsg.VMBrowseEntity> inventory;
+    }
+
+    public class VSPseudoClientsRequest { public CvEntitiesMsg.UserEntity user; public CvEntitiesMsg.ProviderEntity provider; public int clientId; }
+
+    public class VSPseudoClientsResponse : ProcessingInfoBase { public List<VSPseudoClient> client; }
+
+    public class UpdatePseudoClientRequest { public Associations association; public ApiMsg.UpdateHyperVisorDetailsReq details; }
+
+    public class DeleteClientRequest { public CvEntitiesMsg.UserEntity user; public Associations association; public bool forceDelete; }
+
+    public class GetInstancePropertiesRequest { public CvEntitiesMsg.UserEntity user; public Associations association; public int propertyLevel; }
+
+    public enum VMGroupOperation { CREATE, UPDATE, DELETE }
+
+    /// <summary>Creates a VM group on the request's hypervisor (or the association's), or changes or deletes one.</summary>
+    public class VMGroupOperationReq { public VMGroupOperation operation; public int vmGroupId; public ApiMsg.VMGroupReq group; public Associations association; }
+
+    public class AssociateVMToPlanRequest { public List<string> vmGuids; public string planName; }
+
+    public class GetVendorsReq { }
+
+    public class GetVendorsResp : ProcessingInfoBase { public List<CommonMsg.VSVendor> vendors; }
+
+    public class VSPseudoClientsForPermissionReq { public int permissionId; public CommonMsg.VSVendor vendor; public bool filterAdminClient; }
+
+    public class GetProxiesReq { public CvEntitiesMsg.EntityType entityType; public int entityId; public int jobId; public bool isClientGroup; }
+
+    public class GetProxiesResp : ProcessingInfoBase { public List<CvEntitiesMsg.ClientEntity> proxies; }
+
+    public class InstanceProperties { public int instanceId; public int clientId; public string clientName; public CommonMsg.VSVendor vendor; }
+
+    public class GetInstancePropertiesResponse : ProcessingInfoBase { public List<InstanceProperties> instanceProperties; }
 
     public class VMStatusInfoResp : ProcessingInfoBase { public List<VMStatusInfo> vmStatusInfoList; }
 
     public class Associations { public List<CvEntitiesMsg.SubClientEntity> entity; }
 
-    public class SubClientInfo { public CvEntitiesMsg.SubClientEntity subClientEntity; public bool backupValidationEnabled; }
+    public class SubClientInfo { public CvEntitiesMsg.SubClientEntity subClientEntity; public bool backupValidationEnabled; public string planName; public List<string> content; }
 
-    public class GetSubClientPropertiesRequest { public CvEntitiesMsg.UserEntity user; public Associations association; }
+    /// <summary>The subclients that match the association (by subclient, else by client) and the filters.</summary>
+    public class GetSubClientPropertiesRequest { public CvEntitiesMsg.UserEntity user; public Associations association; public List<CvEntitiesMsg.NameValue> filters; }
 
     public class GetSubClientPropertiesResponse : ProcessingInfoBase { public List<SubClientInfo> subClientProperties; }
 

@@ -5,6 +5,8 @@ namespace IdaMsg
 {
     public enum VMPolicyAction { VMPOLICY_NONE, VMPOLICY_CREATE, VMPOLICY_UPDATE, VMPOLICY_DELETE }
 
+    public enum VAppOperation { eb_None, eb_Failover, eb_TestFailover, eb_Failback }
+
     public enum VMTargetType { VM_TARGET_DEFAULT, VM_TARGET_IMAGE }
 
     public class VMAllocationPolicy
@@ -45,6 +47,36 @@ namespace IdaMsg
     /// <summary>A live mount of a VM, kept on the VM while it is mounted.</summary>
     public class VMLiveMount { public int jobId; public string policyName; public VMTargetType targetType; }
 
+    public class VMDisk { public string name; public string datastore; public int sizeGB; }
+
+    public class VMNic { public string name; public string network; public string macAddress; }
+
+    public class VMSnapshot { public int id; public string name; public long createdTime, expiryTime; }
+
+    public class GuestFile { public string path; public string name; public bool isFolder; public long size; }
+
+    public class BrowseVMGuestReq { public string vmGuid; public int pseudoClientId; public string path; public bool foldersOnly; public CommonMsg.UserPassword guestCredentials; public string server; }
+
+    public class BrowseVMGuestResp : ProcessingInfoBase { public List<GuestFile> items; }
+
+    /// <summary>A VM's details with the parts asked for.</summary>
+    public class BrowseVMDetailsReq { public string vmGuid; public int pseudoClientId, instanceId, proxyClientId; public bool snapshots, disks, networks, toolsStatus; }
+
+    public class GetVMDiskConfigReq { public CvEntitiesMsg.UserEntity user; public string vmGuid; }
+
+    public class GetVMDiskConfigResp : ProcessingInfoBase { public List<VMDisk> disks; }
+
+    public class GetVMInfoReq { public string vmGuid; public string vmName; }
+
+    /// <summary>Moves the expiry of a VM's live browse recovery point.</summary>
+    public class SetLiveBrowseRecoveryPointsReq { public string vmGuid; public int recoveryPointId; public long expiryTime; }
+
+    public class HedvigDatastore { public int datastoreId; public string name; public int sizeGB; public int clientId; public string vmHost; public int distributeStorageId; }
+
+    public class GetHedvigDatastoresReq { public int propertyLevel, clientId, distributeStorageId; public string vmHost; }
+
+    public class GetHedvigDatastoresResp : ProcessingInfoBase { public List<HedvigDatastore> datastores; }
+
     public class VMProvLab { public int labId; public string labName; public string description; public int policyId; public List<string> vmGuids; }
 
     public enum VMProvLabAction { LAB_CREATE, LAB_UPDATE, LAB_DELETE }
@@ -57,7 +89,7 @@ namespace IdaMsg
 
     public class ManageVMProvLabResp : ProcessingInfoBase { public VMProvLab lab; }
 
-    public class GetVirtualMachinesReq { public CvEntitiesMsg.UserEntity user; public CommonMsg.VSVendor vendor; public string vmName; public int clientId; public int vmGroupId; }
+    public class GetVirtualMachinesReq { public CvEntitiesMsg.UserEntity user; public CommonMsg.VSVendor vendor; public string vmName; public int pseudoClientId; public int vmGroupId; }
 
     public class GetVirtualMachinesResp : ProcessingInfoBase { public List<AppMsg.VMStatusInfo> vmStatusInfoList; }
 }

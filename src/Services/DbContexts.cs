@@ -28,6 +28,12 @@ namespace GALLANIX.WebServer.Services
         ApiMsg.GenericResp UpdateStreamingReplicationMonitors(AppMsg.SetVSAReplicationReq req, int userId, int localeId);
         ApiMsg.GenericResp DeleteStreamingReplicationMonitors(AppMsg.DeleteVSAReplicationReq req, int userId, int localeId);
         ApiMsg.GetReplicationGroupsResp GetReplicationGroups(int userId, int localeId, int applicationId, int appGroupId);
+        (AppMsg.VMStatusInfoResp, bool) GetVMStatusInfo(string guid, int userId, int localeId);
+        (AppMsg.VMStatusInfoResp, bool) GetVMStatusInfo(long fromTime, long toTime, AppMsg.VmStatusEnum status, string orderBy, Tuple<int, int> paging, int companyId, int userId, int localeId);
+        TMMsgMsg.GetClientsForPackage GetVSAClientsList(CommonMsg.VSVendor vendor, TMMsgMsg.InstallOSType platform, int userId, int localeId);
+        List<int> ClientsWithInstalledPackages(IList<ICollection<int>> packageGroups);
+        TMMsgMsg.GetClientsForPackage GetTenantClientsForAdminAccount(int instanceId);
+        ApiMsg.GetVSAClientsAndClientGroups GetVSAClientsAndClientGroups(CommonMsg.VSVendor vendor, TMMsgMsg.InstallOSType platform, int userId, int localeId);
     }
 
     public interface ICVReplicationDbContext
@@ -53,7 +59,7 @@ namespace GALLANIX.WebServer.Services
         protected SqliteConnection Open() => DbRows.Open(connectionString);
     }
 
-    public class CVIDAEntityDbContext : CVDbContextBase, ICVIDAEntityDbContext
+    public partial class CVIDAEntityDbContext : CVDbContextBase, ICVIDAEntityDbContext
     {
         public CVIDAEntityDbContext(string connectionString) : base(connectionString) { }
 
@@ -132,6 +138,87 @@ namespace GALLANIX.WebServer.Services
                 replicationGroups = DbRows.Read<ApiMsg.ReplicationGroup>(connection,
                     "SELECT * FROM replication_group WHERE (@app = 0 OR applicationId = @app) AND (@group = 0 OR appGroupId = @group) ORDER BY replicationGroupId",
                     ("@app", applicationId), ("@group", appGroupId))
+            };
+        }
+    }
+
+    public partial class CVIDAEntityDbContext
+    {
+        // The column order fixes the positions that an ORDER BY by column number refers to:
+        // 3 vmName, 4 vmStatus, 5 lastBackupTime, 6 vendor (AppMsg.VMInfoColumn + 2).
+        private const string VmColumns = "SELECT vm.strGUID, vm.clientId, vm.vmName, vm.vmStatus, vm.lastBackupTime, vm.vendor, vm.pseudoClientId, vm.vmGroupId, vm.companyId, vm.isDeleted, vm.backupValidationEnabled " +
+            "FROM vm JOIN vm_user ON vm_user.strGUID = vm.strGUID AND vm_user.userId = @user ";
+
+        /// <summary>The VM with the guid, where the user may see it.</summary>
+        public (AppMsg.VMStatusInfoResp, bool) GetVMStatusInfo(string guid, int userId, int localeId)
+        {
+            using SqliteConnection connection = Open();
+            var vms = DbRows.Read<AppMsg.VMStatusInfo>(connection, VmColumns + "WHERE vm.strGUID = @guid", ("@user", userId), ("@guid", guid));
+            return (new AppMsg.VMStatusInfoResp { vmStatusInfoList = vms }, true);
+        }
+
+        /// <summary>
+        /// The user's VMs with the status (statusAny: all), backed up in the time range (toTime 0: any)
+        /// and of the company (-1: any), ordered by the column numbers given and paged (page, size).
+        /// </summary>
+        public (AppMsg.VMStatusInfoResp, bool) GetVMStatusInfo(long fromTime, long toTime, AppMsg.VmStatusEnum status, string orderBy, Tuple<int, int> paging, int companyId, int userId, int localeId)
+        {
+            using SqliteConnection connection = Open();
+            string sql = VmColumns + "WHERE (@status = 'statusAny' OR vm.vmStatus = @status) AND (@to = 0 OR vm.lastBackupTime BETWEEN @from AND @to) " +
+                "AND (@company = -1 OR vm.companyId = @company)" + (string.IsNullOrEmpty(orderBy) ? "" : " ORDER BY " + orderBy) + " LIMIT @size OFFSET @offset";
+            var vms = DbRows.Read<AppMsg.VMStatusInfo>(connection, sql, ("@user", userId), ("@status", status), ("@from", fromTime), ("@to", toTime),
+                ("@company", companyId), ("@size", paging.Item2), ("@offset", paging.Item1 * paging.Item2));
+            return (new AppMsg.VMStatusInfoResp { vmStatusInfoList = vms }, true);
+        }
+
+        private const string AccessNodes = "SELECT DISTINCT clientId, clientName, hostName FROM access_node WHERE (@vendor = 'systemId' OR vendor = @vendor) AND (@platform = 'ostype_Unknown' OR osType = @platform)";
+
+        /// <summary>The access nodes for the vendor (systemId: any) and platform (unknown: any); no clients where none is found.</summary>
+        public TMMsgMsg.GetClientsForPackage GetVSAClientsList(CommonMsg.VSVendor vendor, TMMsgMsg.InstallOSType platform, int userId, int localeId)
+        {
+            using SqliteConnection connection = Open();
+            var clients = DbRows.Read<CvEntitiesMsg.ClientEntity>(connection, AccessNodes + " ORDER BY clientId", ("@vendor", vendor == CommonMsg.VSVendor.systemId ? "systemId" : ((int)vendor).ToString()), ("@platform", platform));
+            return new TMMsgMsg.GetClientsForPackage { vendor = vendor, clients = clients.Count > 0 ? clients : null };
+        }
+
+        /// <summary>The clients that have every package of at least one of the groups.</summary>
+        public List<int> ClientsWithInstalledPackages(IList<ICollection<int>> packageGroups)
+        {
+            using SqliteConnection connection = Open();
+            var clients = new List<int>();
+            foreach (ICollection<int> group in packageGroups)
+            {
+                var ids = new List<int>(group);
+                var parameters = new List<(string, object)> { ("@count", ids.Count) };
+                for (int i = 0; i < ids.Count; i++) parameters.Add(("@p" + i, ids[i]));
+                string sql = "SELECT clientId FROM client_package WHERE packageId IN (" + string.Join(", ", parameters.GetRange(1, ids.Count).ConvertAll(p => p.Item1)) +
+                    ") GROUP BY clientId HAVING COUNT(DISTINCT packageId) = @count";
+                clients.AddRange(DbRows.Read<CvEntitiesMsg.ClientEntity>(connection, sql, parameters.ToArray()).ConvertAll(c => c.clientId));
+            }
+            return clients;
+        }
+
+        /// <summary>The access nodes of the company that owns the hypervisor instance.</summary>
+        public TMMsgMsg.GetClientsForPackage GetTenantClientsForAdminAccount(int instanceId)
+        {
+            using SqliteConnection connection = Open();
+            return new TMMsgMsg.GetClientsForPackage
+            {
+                vendor = CommonMsg.VSVendor.systemId,
+                clients = DbRows.Read<CvEntitiesMsg.ClientEntity>(connection, "SELECT DISTINCT clientId, clientName, hostName FROM access_node " +
+                    "WHERE companyId = (SELECT companyId FROM vs_instance WHERE instanceId = @id) ORDER BY clientId", ("@id", instanceId))
+            };
+        }
+
+        /// <summary>The access nodes for the vendor and platform, and the client groups they belong to.</summary>
+        public ApiMsg.GetVSAClientsAndClientGroups GetVSAClientsAndClientGroups(CommonMsg.VSVendor vendor, TMMsgMsg.InstallOSType platform, int userId, int localeId)
+        {
+            using SqliteConnection connection = Open();
+            var parameters = new (string, object)[] { ("@vendor", vendor == CommonMsg.VSVendor.systemId ? "systemId" : ((int)vendor).ToString()), ("@platform", platform) };
+            return new ApiMsg.GetVSAClientsAndClientGroups
+            {
+                clients = DbRows.Read<CvEntitiesMsg.ClientEntity>(connection, AccessNodes + " ORDER BY clientId", parameters),
+                clientGroups = DbRows.Read<CvEntitiesMsg.ClientGroupEntity>(connection, "SELECT DISTINCT clientGroupId, clientGroupName FROM client_group WHERE clientId IN (" + AccessNodes.Replace("DISTINCT clientId, clientName, hostName", "clientId") + ") ORDER BY clientGroupId", parameters)
             };
         }
     }

@@ -45,3 +45,18 @@ CREATE TABLE IF NOT EXISTS replication_group (
 CREATE TABLE IF NOT EXISTS array_replication (
     id INTEGER PRIMARY KEY, subclientId INTEGER, copyId INTEGER, clientId INTEGER, clientName TEXT,
     arrayName TEXT, volumeName TEXT, replicaVolumeName TEXT);
+
+CREATE TABLE IF NOT EXISTS vm (
+    strGUID TEXT PRIMARY KEY, clientId INTEGER, vmName TEXT, vmStatus TEXT, lastBackupTime INTEGER, vendor TEXT,
+    pseudoClientId INTEGER, vmGroupId INTEGER, companyId INTEGER, isDeleted INTEGER, backupValidationEnabled INTEGER);
+
+CREATE TABLE IF NOT EXISTS vm_user (strGUID TEXT, userId INTEGER);
+
+CREATE TABLE IF NOT EXISTS access_node (
+    clientId INTEGER, clientName TEXT, hostName TEXT, vendor TEXT, osType TEXT, companyId INTEGER);
+
+CREATE TABLE IF NOT EXISTS client_package (clientId INTEGER, packageId INTEGER);
+
+CREATE TABLE IF NOT EXISTS client_group (clientGroupId INTEGER, clientGroupName TEXT, clientId INTEGER);
+
+CREATE TABLE IF NOT EXISTS vs_instance (instanceId INTEGER PRIMARY KEY, clientId INTEGER, companyId INTEGER);

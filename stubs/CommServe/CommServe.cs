@@ -31,6 +31,13 @@ namespace CommServeStandIn
         public List<ApiMsg.VCDContent> vcdContent;
         public AppMsg.SetImpersonationCredentialsReq impersonation;
 
+        public List<AppMsg.VSPseudoClient> hypervisors;
+        public List<AccessNode> accessNodes;
+        public List<ClientGroup> clientGroups;
+        public List<ApiMsg.VirtualApp> drGroups;
+        public List<IdaMsg.HedvigDatastore> datastores;
+        public List<string> plans;
+
         // Loaded into the CommServe database at start, where the web server's contexts read them.
         public List<CvEntitiesMsg.SubClientEntity> subclients;
         public List<AppMsg.VSAReplicationInfo> vsaPairs;
@@ -97,6 +104,7 @@ namespace CommServeStandIn
             LoadDatabase();
             RegisterProvisioning();
             RegisterReplication();
+            RegisterVirtualization();
         }
 
         private void On<T>(Func<T, object> answer) where T : new()
@@ -127,10 +135,15 @@ namespace CommServeStandIn
 
         private static int NextId(IEnumerable<int> ids) => ids.DefaultIfEmpty(0).Max() + 1;
 
-        /// <summary>Records a job for the operation and gives its id.</summary>
-        private int StartJob(string operation, string entityName, int userId)
+        /// <summary>Records a job for the operation on the entity and gives its id; a backup's copy is pending.</summary>
+        private int StartJob(string operation, string entityName, int userId, string entityType = null, object entityId = null, string backupLevel = null)
         {
-            var job = new JobManagerMsg.JobInfo { jobId = NextId(estate.jobs.Select(j => j.jobId)), operation = operation, entityName = entityName, userId = userId, status = "Running" };
+            var job = new JobManagerMsg.JobInfo
+            {
+                jobId = NextId(estate.jobs.Select(j => j.jobId)), operation = operation, entityName = entityName, userId = userId, status = "Running",
+                entityType = entityType, entityId = entityId?.ToString(), backupLevel = backupLevel, startTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                backupCopyStatus = operation == "backup" ? "Pending" : null
+            };
             estate.jobs.Add(job);
             return job.jobId;
         }

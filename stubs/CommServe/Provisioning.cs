@@ -75,33 +75,46 @@ namespace CommServeStandIn
 
             On<AppMsg.VMStatusInfoReq>(r =>
             {
+                if (r.vmGuid == null)
+                {
+                    if (r.pseudoClientId != 0 && !estate.hypervisors.Any(h => h.clientId == r.pseudoClientId)) return Error<AppMsg.VMStatusInfoResp>("Hypervisor [" + r.pseudoClientId + "] not found");
+                    return Vms(estate.vms.Where(v => Visible(v, r.user?.userId ?? 0) && (r.pseudoClientId == 0 || v.pseudoClientId == r.pseudoClientId) && (r.vmGroupId == 0 || v.vmGroupId == r.vmGroupId)
+                        && (r.status == AppMsg.VmStatusEnum.statusAny || v.vmStatus == r.status) && (r.toTime == 0 || (v.lastBackupTime >= r.fromTime && v.lastBackupTime <= r.toTime))
+                        && (r.includeDeleted || !v.isDeleted)));
+                }
                 AppMsg.VMStatusInfo vm = FindVm(r.vmGuid, null, r.user?.userId ?? 0);
-                return vm == null ? Error<AppMsg.VMStatusInfoResp>("VM [" + r.vmGuid + "] not found") : new AppMsg.VMStatusInfoResp { vmStatusInfoList = new List<AppMsg.VMStatusInfo> { vm } };
+                return vm == null ? Error<AppMsg.VMStatusInfoResp>("VM [" + r.vmGuid + "] not found") : Vms(new[] { vm });
             });
 
             On<GetVirtualMachinesReq>(r => new GetVirtualMachinesResp
             {
-                vmStatusInfoList = estate.vms.Where(vm => Visible(vm, r.user?.userId ?? 0)
+                vmStatusInfoList = estate.vms.Where(vm => Visible(vm, r.user?.userId ?? 0) && !vm.isDeleted
                     && (r.vendor == VSVendor.vsNone || vm.vendor == r.vendor)
                     && (string.IsNullOrEmpty(r.vmName) || vm.vmName.Contains(r.vmName, System.StringComparison.OrdinalIgnoreCase))
-                    && (r.clientId == 0 || vm.clientId == r.clientId)
+                    && (r.pseudoClientId == 0 || vm.pseudoClientId == r.pseudoClientId)
                     && (r.vmGroupId == 0 || vm.vmGroupId == r.vmGroupId)).ToList()
             });
 
             On<AppMsg.GetSubClientPropertiesRequest>(r =>
             {
-                var ids = r.association?.entity?.Select(e => e.subclientId).ToList();
-                var groups = estate.vmGroups.Where(g => ids == null || ids.Contains(g.subClientEntity.subclientId)).ToList();
+                // By subclient where one is named, else by client id or name; then by the filters' members.
+                var groups = estate.vmGroups.Where(g => r.association?.entity == null || r.association.entity.Any(e => e.subclientId != 0 ? e.subclientId == g.subClientEntity.subclientId
+                    : (e.clientId == 0 || e.clientId == g.subClientEntity.clientId) && Matches(e.clientName, g.subClientEntity.clientName))).Where(g => HasValues(g.subClientEntity, r.filters)).ToList();
                 return groups.Count == 0 ? Error<AppMsg.GetSubClientPropertiesResponse>("Subclient not found") : new AppMsg.GetSubClientPropertiesResponse { subClientProperties = groups };
             });
 
             On<TMMsgMsg.VMProvisioningOption>(r =>
             {
+                if (r.operationType >= TMMsgMsg.VMOperationType.createDatastore)
+                {
+                    return DatastoreOperation(r);
+                }
                 int userId = r.user?.userId ?? 0;
                 if (r.vmGroupId != 0)
                 {
                     AppMsg.SubClientInfo group = estate.vmGroups.Find(g => g.subClientEntity.subclientId == r.vmGroupId);
-                    return group == null ? Error<TMMsgMsg.JobResp>("VM group [" + r.vmGroupId + "] not found") : Jobs(StartJob(r.operationType.ToString(), group.subClientEntity.subclientName, userId));
+                    return group == null ? Error<TMMsgMsg.JobResp>("VM group [" + r.vmGroupId + "] not found")
+                        : Jobs(StartJob(r.operationType.ToString(), group.subClientEntity.subclientName, userId, "vmGroup", r.vmGroupId, r.backupLevel.ToString()));
                 }
                 AppMsg.VMStatusInfo vm = FindVm(r.vmGuid, r.vmName, userId);
                 if (vm == null)
@@ -112,11 +125,11 @@ namespace CommServeStandIn
                 {
                     return Error<TMMsgMsg.JobResp>("VM [" + vm.vmName + "] has no active mounts");
                 }
-                int jobId = StartJob(r.operationType.ToString(), vm.vmName, userId);
+                int jobId = StartJob(r.operationType.ToString(), vm.vmName, userId, "vm", vm.strGUID, r.backupLevel.ToString());
                 switch (r.operationType)
                 {
-                    case TMMsgMsg.VMOperationType.powerOn: vm.vmStatus = AppMsg.VmStatusEnum.statusOn; break;
-                    case TMMsgMsg.VMOperationType.powerOff: vm.vmStatus = AppMsg.VmStatusEnum.statusOff; break;
+                    case TMMsgMsg.VMOperationType.powerOn: SaveVmStatus(vm, AppMsg.VmStatusEnum.statusOn); break;
+                    case TMMsgMsg.VMOperationType.powerOff: SaveVmStatus(vm, AppMsg.VmStatusEnum.statusOff); break;
                     case TMMsgMsg.VMOperationType.liveUnMount: vm.activeMounts = null; break;
                     case TMMsgMsg.VMOperationType.liveMount:
                         (vm.activeMounts ??= new List<VMLiveMount>()).Add(new VMLiveMount { jobId = jobId, policyName = r.vmAllocPolicy?.entity?.vmAllocPolicyName, targetType = r.targetType });

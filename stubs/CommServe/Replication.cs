@@ -17,7 +17,7 @@ namespace CommServeStandIn
         {
             DbRows.ApplySchema(connectionString);
             using SqliteConnection db = Db();
-            foreach (string table in new[] { "subclient", "vsa_replication", "livesync_pair", "replication_job", "blr_pair", "replication_group", "array_replication" })
+            foreach (string table in new[] { "subclient", "vsa_replication", "livesync_pair", "replication_job", "blr_pair", "replication_group", "array_replication", "vm", "vm_user", "access_node", "client_package", "client_group", "vs_instance" })
             {
                 DbRows.Execute(db, "DELETE FROM " + table);
             }
@@ -27,6 +27,7 @@ namespace CommServeStandIn
             foreach (var pair in estate.blrPairs) DbRows.Insert(db, "blr_pair", pair);
             foreach (var group in estate.replicationGroups) DbRows.Insert(db, "replication_group", group);
             foreach (var entity in estate.arrayEntities) DbRows.Insert(db, "array_replication", entity);
+            LoadVirtualizationRows(db);
         }
 
         private static void InsertPair(SqliteConnection db, string table, object pair, int replicationId, List<AppMsg.LivesyncAssociatedJob> jobs)
@@ -83,6 +84,17 @@ namespace CommServeStandIn
 
             On<TMMsgMsg.DROrchestrationOption>(r =>
             {
+                if (r.vmGuid != null)
+                {
+                    AppMsg.VMStatusInfo vm = FindVm(r.vmGuid, null, r.user?.userId ?? 0);
+                    if (vm == null) return Error<TMMsgMsg.JobResp>("VM [" + r.vmGuid + "] not found");
+                    if (r.operationType != TMMsgMsg.DROrchestrationType.dr_replication && r.operationType != TMMsgMsg.DROrchestrationType.dr_deep_replication)
+                    {
+                        using SqliteConnection vmDb = Db();
+                        DbRows.Execute(vmDb, "UPDATE vsa_replication SET FailoverStatus = @state WHERE sourceGuid = @guid", ("@state", r.operationType), ("@guid", vm.strGUID));
+                    }
+                    return Jobs(StartJob(r.operationType.ToString(), vm.vmName, r.user?.userId ?? 0, "vm", vm.strGUID));
+                }
                 if (r.operationType != TMMsgMsg.DROrchestrationType.DrReverseOperationReplication)
                 {
                     return Error<TMMsgMsg.JobResp>("Unsupported operation " + r.operationType);
@@ -154,11 +166,13 @@ namespace CommServeStandIn
                         DbRows.Execute(db, "DELETE FROM blr_pair WHERE replicationGroup_replicationGroupId = @id", id);
                         DbRows.Execute(db, "DELETE FROM replication_group WHERE replicationGroupId = @id", id);
                         return Jobs();
+                    case ApiMsg.ReplicationGroupOpType.Replicate:
+                        return Jobs(StartJob("replicate", group.replicationGroupName, r.user?.userId ?? 0, "replicationGroup", group.replicationGroupId));
                     default:
                         // A failover action changes the group's state and its pairs' failover status.
                         DbRows.Execute(db, "UPDATE replication_group SET state = @state WHERE replicationGroupId = @id", ("@state", r.opType), id);
                         DbRows.Execute(db, "UPDATE vsa_replication SET FailoverStatus = @state WHERE replicationGroup_replicationGroupId = @id", ("@state", r.opType), id);
-                        return Jobs(StartJob(r.opType.ToString(), group.replicationGroupName, r.user?.userId ?? 0));
+                        return Jobs(StartJob(r.opType.ToString(), group.replicationGroupName, r.user?.userId ?? 0, "replicationGroup", group.replicationGroupId));
                 }
             });
 

@@ -1,0 +1,6 @@
+using XmlManagedMsg;
+
+namespace CVGuiMsg
+{
+    public class GenericResp : ProcessingInfoBase { }
+}
