@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace XmlManagedMsg
@@ -30,9 +32,24 @@ namespace XmlManagedMsg
             return prefix + "_" + type.Name;
         }
 
+        // Control characters (such as the U+0012 separators in entity names) travel as character references.
+        private static readonly XmlWriterSettings writerSettings = new XmlWriterSettings { CheckCharacters = false, OmitXmlDeclaration = true };
+        private static readonly XmlReaderSettings readerSettings = new XmlReaderSettings { CheckCharacters = false };
+
         public static string WriteXml(object message)
         {
-            return Write(RootName(message.GetType()), message).ToString(SaveOptions.DisableFormatting);
+            var text = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(text, writerSettings))
+            {
+                Write(RootName(message.GetType()), message).WriteTo(writer);
+            }
+            return text.ToString();
+        }
+
+        public static XElement Parse(string xml)
+        {
+            using XmlReader reader = XmlReader.Create(new StringReader(xml), readerSettings);
+            return XElement.Load(reader);
         }
 
         /// <summary>
@@ -40,7 +57,7 @@ namespace XmlManagedMsg
         /// </summary>
         public static object ReadXml(string xml, object message)
         {
-            return Read(XElement.Parse(xml), message.GetType(), message);
+            return Read(Parse(xml), message.GetType(), message);
         }
 
         private static bool IsScalar(Type type)

@@ -7,7 +7,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -115,7 +114,7 @@ namespace CommServeStandIn
         /// <summary>Answers one request message with its reply message.</summary>
         public string Answer(string xml)
         {
-            string kind = XElement.Parse(xml).Name.LocalName;
+            string kind = XMLDecoder.Parse(xml).Name.LocalName;
             object reply;
             lock (estate)
             {

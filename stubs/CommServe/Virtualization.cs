@@ -211,7 +211,7 @@ namespace CommServeStandIn
             On<EVGuiMsg.VMBrowseReq>(r =>
             {
                 var sources = estate.hypervisors.Where(h => !string.IsNullOrEmpty(r.server) ? Same(h.hostName, r.server) || Same(h.clientName, r.server) : r.pseudoClientId == 0 || h.clientId == r.pseudoClientId).ToList();
-                if (sources.Count == 0) return Error<EVGuiMsg.VMBrowseResp>("Hypervisor [" + (r.server ?? r.pseudoClientId.ToString()) + "] not found");
+                if (sources.Count == 0) return Error<EVGuiMsg.VMBrowseResp>("Hypervisor [" + (string.IsNullOrEmpty(r.server) ? r.pseudoClientId.ToString() : r.server) + "] not found");
                 if (!string.IsNullOrEmpty(r.server) && !Same(r.credentials?.userName, sources[0].userName)) return Error<EVGuiMsg.VMBrowseResp>("Invalid credentials for [" + r.server + "]");
                 string project = null, parent = r.entityName;
                 if (parent != null && parent.Contains("\u0012\u0012"))
