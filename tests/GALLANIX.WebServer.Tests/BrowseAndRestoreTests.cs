@@ -17,16 +17,7 @@ namespace GALLANIX.WebServer.Tests
 
         private static IEnumerable<string> Names(JToken list, string path = "name") => list.Select(item => (string)item.SelectToken(path));
 
-        private async Task<(HttpStatusCode, JToken)> Get(string url, params (string, string)[] headers)
-        {
-            using HttpClient client = server.Factory.CreateClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Add("Authtoken", ServerFixture.Admin);
-            foreach ((string name, string value) in headers) request.Headers.Add(name, value);
-            HttpResponseMessage response = await client.SendAsync(request);
-            string text = await response.Content.ReadAsStringAsync();
-            return (response.StatusCode, text.StartsWith("{") || text.StartsWith("[") ? JToken.Parse(text) : text);
-        }
+        private Task<(HttpStatusCode, JToken)> Get(string url, params (string, string)[] headers) => server.Send(HttpMethod.Get, url, null, ServerFixture.Admin, "application/json", headers);
 
         private (string operation, string entityName, string backupLevel) Job(JToken resp)
         {

@@ -33,11 +33,12 @@ namespace GALLANIX.WebServer.Tests
         }
 
         /// <summary>Sends a request with the session's token and gives the status and the body as JSON (or a string).</summary>
-        public async Task<(HttpStatusCode, JToken)> Send(HttpMethod method, string url, object body = null, string token = Admin, string contentType = "application/json")
+        public async Task<(HttpStatusCode, JToken)> Send(HttpMethod method, string url, object body = null, string token = Admin, string contentType = "application/json", params (string, string)[] headers)
         {
             using HttpClient client = Factory.CreateClient();
             var request = new HttpRequestMessage(method, url);
             if (token != null) request.Headers.Add("Authtoken", token);
+            foreach ((string name, string value) in headers) request.Headers.Add(name, value);
             if (body != null) request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, contentType);
             HttpResponseMessage response = await client.SendAsync(request);
             string text = await response.Content.ReadAsStringAsync();
@@ -46,9 +47,9 @@ namespace GALLANIX.WebServer.Tests
             return (response.StatusCode, json);
         }
 
-        public async Task<JToken> Ok(HttpMethod method, string url, object body = null, string token = Admin)
+        public async Task<JToken> Ok(HttpMethod method, string url, object body = null, string token = Admin, params (string, string)[] headers)
         {
-            (HttpStatusCode status, JToken json) = await Send(method, url, body, token);
+            (HttpStatusCode status, JToken json) = await Send(method, url, body, token, "application/json", headers);
             Assert.True(status == HttpStatusCode.OK, url + ": " + status + " " + json);
             return json;
         }

@@ -145,12 +145,7 @@ namespace GALLANIX.WebServer.Tests
         [Fact]
         public async Task ImpersonationCredentialsAreSet()
         {
-            using HttpClient client = server.Factory.CreateClient();
-            var request = new HttpRequestMessage(HttpMethod.Put, "ElteraImpersonation");
-            request.Headers.Add("Authtoken", ServerFixture.Admin);
-            request.Headers.Add("login", "svc-user");
-            request.Headers.Add("password", "secret");
-            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(request)).StatusCode);
+            await server.Ok(HttpMethod.Put, "ElteraImpersonation", null, ServerFixture.Admin, ("login", "svc-user"), ("password", "secret"));
             Assert.Equal("svc-user", server.CommServe.estate.impersonation.login);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.Send(HttpMethod.Put, "ElteraImpersonation")).Item1);
         }

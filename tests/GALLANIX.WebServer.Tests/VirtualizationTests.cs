@@ -15,6 +15,8 @@ namespace GALLANIX.WebServer.Tests
             this.server = server;
         }
 
+        private Task<JToken> Get(string url, params (string, string)[] headers) => server.Ok(HttpMethod.Get, url, null, ServerFixture.Admin, headers);
+
         private static IEnumerable<string> Names(JToken list, string path) => list.Select(item => (string)item.SelectToken(path));
 
         /// <summary>The job that the reply started, as the stand-in recorded it.</summary>
@@ -22,17 +24,6 @@ namespace GALLANIX.WebServer.Tests
         {
             var job = server.CommServe.estate.jobs.Single(j => j.jobId == (int)resp["jobIds"][0]);
             return (job.operation, job.entityName, job.entityType, job.entityId, job.backupCopyStatus);
-        }
-
-        private async Task<JToken> Get(string url, params (string, string)[] headers)
-        {
-            using HttpClient client = server.Factory.CreateClient();
-            var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Add("Authtoken", ServerFixture.Admin);
-            foreach ((string name, string value) in headers) request.Headers.Add(name, value);
-            HttpResponseMessage response = await client.SendAsync(request);
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return JToken.Parse(await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
