@@ -135,7 +135,7 @@ namespace GALLANIX.WebServer.Tests
             Assert.Contains("vc-test", Names((await server.Ok(HttpMethod.Get, "/v2/vsa/hypervisors"))["client"], "clientName"));
             Assert.Equal(new[] { "proxy01", "proxy03" }, Names(await server.Ok(HttpMethod.Get, $"v2/vsa/hypervisors/{id}/proxies"), "clientName"));
             var hyperV = new { clientName = "hv-test", vendor = "HyperV", hostname = "hv-test.lab.local", username = "admin", password = "secret", clientGroups = new[] { "windows-proxies" } };
-            Assert.Equal(0, (int)(await server.Ok(HttpMethod.Post, "v2/vsa/hypervisors", hyperV))["errorCode"]);
+            int hyperVId = (int)(await server.Ok(HttpMethod.Post, "v2/vsa/hypervisors", hyperV))["entity"]["clientId"];
 
             Assert.Equal(HttpStatusCode.BadRequest, (await server.Send(HttpMethod.Post, "v2/vsa/hypervisors", new { clientName = "x", vendor = "VMware" })).Item1);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.Send(HttpMethod.Post, "v2/vsa/hypervisors", new { clientName = "x", vendor = "Xen", hostname = "h", username = "u", password = "p", clients = new[] { "proxy01" } })).Item1);
@@ -146,8 +146,10 @@ namespace GALLANIX.WebServer.Tests
             Assert.NotEqual("secret", (string)changed["password"]);
 
             await server.Ok(HttpMethod.Delete, "v2/vsa/hypervisors?clientName=vc-test");
-            await server.Ok(HttpMethod.Delete, "v2/vsa/hypervisors?clientName=hv-test");
-            Assert.DoesNotContain("vc-test", Names((await server.Ok(HttpMethod.Get, "/v2/vsa/hypervisors"))["client"], "clientName"));
+            await server.Ok(HttpMethod.Delete, "v2/vsa/hypervisors?clientId=" + hyperVId);
+            var left = Names((await server.Ok(HttpMethod.Get, "/v2/vsa/hypervisors"))["client"], "clientName").ToList();
+            Assert.DoesNotContain("vc-test", left);
+            Assert.DoesNotContain("hv-test", left);
             Assert.Equal(HttpStatusCode.BadRequest, (await server.Send(HttpMethod.Delete, "v2/vsa/hypervisors")).Item1);
             Assert.NotEqual(0, (int)(await server.Ok(HttpMethod.Delete, "v2/vsa/hypervisors?clientId=1"))["errorCode"]);
         }
