@@ -12,9 +12,7 @@ namespace GALLANIX.WebServer.Handlers
     public class HandlerException : Exception
     {
         public int StatusCode { get; }
-        public int ErrorCode { get; }
         public object ErrorData { get; }
-        public string Caller { get; }
 
         public HandlerException(HttpStatusCode status, string message = null, Exception inner = null)
             : base(message ?? status.ToString(), inner)
@@ -38,9 +36,7 @@ namespace GALLANIX.WebServer.Handlers
             : base(message)
         {
             StatusCode = (int)HttpStatusCode.InternalServerError;
-            ErrorCode = errorCode;
             ErrorData = data;
-            Caller = caller;
         }
     }
 

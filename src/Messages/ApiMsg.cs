@@ -27,7 +27,7 @@ namespace ApiMsg
 
     public class DRVMOperationRequest
     {
-        public string failoverType; public bool powerOnVM;
+        public string failoverType;
         public bool isfailoverTypeSet => failoverType != null;
     }
 
