@@ -18,7 +18,7 @@ namespace TMMsgMsg
     {
         public CommonMsg.VSVendor vendor;
         public List<CvEntitiesMsg.ClientEntity> clients;
-        public bool isclientsSet => clients != null;
+        public bool isclientsSet => clients != null && clients.Count > 0;
     }
 
     public class AccessNodeList { public List<GetClientsForPackage> vsaClientList; }

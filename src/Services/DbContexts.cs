@@ -173,12 +173,12 @@ namespace GALLANIX.WebServer.Services
 
         private const string AccessNodes = "SELECT DISTINCT clientId, clientName, hostName FROM access_node WHERE (@vendor = 'systemId' OR vendor = @vendor) AND (@platform = 'ostype_Unknown' OR osType = @platform)";
 
-        /// <summary>The access nodes for the vendor (systemId: any) and platform (unknown: any); no clients where none is found.</summary>
+        /// <summary>The access nodes for the vendor (systemId: any) and platform (unknown: any); an empty list where none is found.</summary>
         public TMMsgMsg.GetClientsForPackage GetVSAClientsList(CommonMsg.VSVendor vendor, TMMsgMsg.InstallOSType platform, int userId, int localeId)
         {
             using SqliteConnection connection = Open();
             var clients = DbRows.Read<CvEntitiesMsg.ClientEntity>(connection, AccessNodes + " ORDER BY clientId", ("@vendor", vendor == CommonMsg.VSVendor.systemId ? "systemId" : ((int)vendor).ToString()), ("@platform", platform));
-            return new TMMsgMsg.GetClientsForPackage { vendor = vendor, clients = clients.Count > 0 ? clients : null };
+            return new TMMsgMsg.GetClientsForPackage { vendor = vendor, clients = clients };
         }
 
         /// <summary>The clients that have every package of at least one of the groups.</summary>

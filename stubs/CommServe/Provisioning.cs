@@ -98,9 +98,10 @@ namespace CommServeStandIn
             On<AppMsg.GetSubClientPropertiesRequest>(r =>
             {
                 // By subclient where one is named, else by client id or name; then by the filters' members.
+                // A named subclient that is not found is an error; a client with no VM groups has none.
                 var groups = estate.vmGroups.Where(g => r.association?.entity == null || r.association.entity.Any(e => e.subclientId != 0 ? e.subclientId == g.subClientEntity.subclientId
                     : (e.clientId == 0 || e.clientId == g.subClientEntity.clientId) && Matches(e.clientName, g.subClientEntity.clientName))).Where(g => HasValues(g.subClientEntity, r.filters)).ToList();
-                return groups.Count == 0 ? Error<AppMsg.GetSubClientPropertiesResponse>("Subclient not found") : new AppMsg.GetSubClientPropertiesResponse { subClientProperties = groups };
+                return groups.Count == 0 && r.association?.entity?.Any(e => e.subclientId != 0) == true ? Error<AppMsg.GetSubClientPropertiesResponse>("Subclient not found") : new AppMsg.GetSubClientPropertiesResponse { subClientProperties = groups };
             });
 
             On<TMMsgMsg.VMProvisioningOption>(r =>

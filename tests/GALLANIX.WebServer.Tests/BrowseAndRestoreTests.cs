@@ -172,6 +172,7 @@ namespace GALLANIX.WebServer.Tests
 
             JToken content = await server.Ok(HttpMethod.Get, "v2/vsa/vcd/client/4/content");
             Assert.Equal(new[] { "finance-vapp", "base-template" }, content.Single()["content"].Select(c => (string)c));
+            Assert.Empty(await server.Ok(HttpMethod.Get, "v2/vsa/vcd/client/6/content"));
             Assert.Equal(HttpStatusCode.BadRequest, (await server.Send(HttpMethod.Get, "v2/vsa/vcd/client/0/content")).Item1);
         }
 

@@ -118,6 +118,11 @@ namespace GALLANIX.WebServer.Tests
             Assert.Equal(new[] { "proxy01", "proxy03" }, Names((await server.Ok(HttpMethod.Get, "VSAClientList?packages=2803,2804|2806||"))["clients"], "clientName"));
             Assert.Equal(new[] { "proxy01", "proxy02" }, Names((await server.Ok(HttpMethod.Get, "VSAClientAndClientGroupList?packages=2804"))["clients"], "clientName"));
             Assert.Equal(3, (await server.Ok(HttpMethod.Get, "VSAClientList?packages=|,|"))["clients"].Count());
+            // No Hyper-V node on Unix: no clients, with or without the package filter.
+            foreach (string url in new[] { "VSAClientList?filter=vsHyperV&platform=ostype_Unix", "VSAClientList?filter=vsHyperV&platform=ostype_Unix&packages=2804" })
+            {
+                Assert.Empty((await server.Ok(HttpMethod.Get, url))["clients"]);
+            }
             (HttpStatusCode status, JToken body) = await server.Send(HttpMethod.Get, "VSAClientList?packages=2804,x1");
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Contains("Unable to parse x1", (string)body);
