@@ -291,7 +291,7 @@ namespace GALLANIX.WebServer.Controllers
                 if (!isSuccess) {
                     return StatusCode(500, vMStatusInfoResp);
                 }
-                // Only the first entry of the status list is used, so an empty list throws here.
+                // Only the first entry of the status list is used; an empty list gives null.
                 AppMsg.VMStatusInfo vMStatusInfo = this.ParseVMStatusInfo(vMStatusInfoResp, inVMGuid);
                 // A missing status entry falls back to vsNone, which is rejected like any other
                 // unsupported vendor.
@@ -415,9 +415,9 @@ namespace GALLANIX.WebServer.Controllers
             }
             catch (Exception exp)
             {
-                // Errors are logged and swallowed, so the client gets 200 with whatever resp held
-                // at that point, usually null.
+                // Errors are logged and passed on, so the client gets the error's status.
                 Logger.Write(GALLANIX.WebServer.Services.Severity.Error, exp, "GetVirtualMachineList");
+                throw;
             }
             return Ok(resp);
         }
@@ -552,10 +552,10 @@ namespace GALLANIX.WebServer.Controllers
         public AppMsg.VMStatusInfo ParseVMStatusInfo(AppMsg.VMStatusInfoResp vMStatusInfoResp, string vmGUID)
         {
             AppMsg.VMStatusInfo vMStatusInfo = new();
-            // Only the first entry is used. The guid is then set to the guid the caller asked for,
-            // and this changes the object held in the response list.
-            vMStatusInfo = vMStatusInfoResp.vmStatusInfoList[0];
-            vMStatusInfo.strGUID = vmGUID;
+            // Only the first entry is used, or null for an empty list. The guid is then set to the
+            // guid the caller asked for, and this changes the object held in the response list.
+            vMStatusInfo = vMStatusInfoResp.vmStatusInfoList?.Count > 0 ? vMStatusInfoResp.vmStatusInfoList[0] : null;
+            if (vMStatusInfo != null) vMStatusInfo.strGUID = vmGUID;
             return vMStatusInfo;
         }
 
@@ -582,9 +582,7 @@ namespace GALLANIX.WebServer.Controllers
 
             vMPolicyResponse = vmManagement.GetVMPolicyList(this.CreateVMPolicyReq(userId, 0, policyName), userId);
 
-            // A response with no policy list set at all passes this check, so the indexing below
-            // can throw.
-            if (vMPolicyResponse == null || (vMPolicyResponse.iserrorRespSet) || (vMPolicyResponse.ispolicySet && vMPolicyResponse.policy.Count == 0))
+            if (vMPolicyResponse == null || (vMPolicyResponse.iserrorRespSet) || (!vMPolicyResponse.ispolicySet || vMPolicyResponse.policy.Count == 0))
             {
                 throw new HandlerException(HandlerError.ERROR_GENERIC_1, -1, "Policy [" + policyName + "] details not found", null, "GetVMPolicyDetails");
             }

@@ -967,7 +967,7 @@ namespace GALLANIX.WebServer.Controllers
             {
                 CVWebHandlerVMManagement vMWebHandler = new CVWebHandlerVMManagement();
                 // Get parameters
-                string proxyGuid = string.Empty;
+                string proxyGuid = GetConvertParameter<string>("proxyGuid", string.Empty);
                 string login = string.Empty;
                 string encrytedPassword = string.Empty;
                 Tuple<string, string, string> credentials = null;
