@@ -7,8 +7,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 
-using CVApiMsg = ApiMsg;
-using CVEntitiesMsg = CvEntitiesMsg;
 
 using System.Net;
 
@@ -18,7 +16,6 @@ using GALLANIX.WebServer.Controllers;
 
 using GALLANIX.WebServer.Handlers;
 using Microsoft.Extensions.DependencyInjection;
-using EVGUIMsg = EVGuiMsg;
 using XmlManagedMsg;
 using System.Net.Http;
 using System.Web;
@@ -45,7 +42,7 @@ namespace GALLANIX.WebServer.Controllers
       WebSessionInfo.GetLoggedInUserInfo(out sessionId, out userId, out token);
       LoggedInUserId = userId;
       // The locale is cast to int here and later to uint in block-replication requests.
-      CurrentLocaleId = (int)WebSessionInfo.LocaleId;
+      CurrentLocaleId = WebSessionInfo.LocaleId;
     }
 
     [HttpGet("Replications/Monitors/{replicationType}")]
@@ -82,12 +79,12 @@ namespace GALLANIX.WebServer.Controllers
           {
             siteInfo = new AppMsg.VSAReplicationInfo
             {
-              entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
-              subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskId },
+              entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
+              subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskId },
               replicationId = replicationPairId
             },
             propertyLevel = AppMsg.ListPropertyLevels.ListPropVapp,
-            user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+            user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
           };
 
           var (procInfo, isOk) = new CVWebHandlerVMManagement().GetStreamingReplicationMonitors(msg, LoggedInUserId, CurrentLocaleId);
@@ -105,14 +102,14 @@ namespace GALLANIX.WebServer.Controllers
           {
             siteInfo = new AppMsg.LiveSyncReplicationInfo
             {
-              subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskId },
-              source = new CVEntitiesMsg.SubClientEntity()
+              subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskId },
+              source = new CvEntitiesMsg.SubClientEntity()
               {
                 applicationId = applicationId,
                 instanceId = instanceId
               }
             },
-            user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+            user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
           };
           try
           {
@@ -133,14 +130,14 @@ namespace GALLANIX.WebServer.Controllers
       {
         var msg = new BlockReplicationMsg.GetBlockReplicationInfoReq()
         {
-          localeID = (uint)(CurrentLocaleId),
+          localeID = (uint)CurrentLocaleId,
           siteInfo = new BlockReplicationMsg.BlockReplicationInfo
           {
             id = replicationPairId,
-            entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId },
-            processinginstructioninfo = new CVEntitiesMsg.ProcessingInstructionInfo
+            entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId },
+            processinginstructioninfo = new CvEntitiesMsg.ProcessingInstructionInfo
             {
-              user = new CVEntitiesMsg.UserEntity
+              user = new CvEntitiesMsg.UserEntity
               {
                 userId = LoggedInUserId
               }
@@ -153,7 +150,7 @@ namespace GALLANIX.WebServer.Controllers
       {
         var message = "Replication type " + replicationType + " is not supported";
         // An unknown replication type is answered with 404 and errorCode -1, not 400.
-        return StatusCode((int)HttpStatusCode.NotFound, new CVApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
+        return StatusCode((int)HttpStatusCode.NotFound, new ApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
       }
 
       return Ok(result);
@@ -192,12 +189,12 @@ namespace GALLANIX.WebServer.Controllers
           {
             siteInfo = new AppMsg.VSAReplicationInfo
             {
-              entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
-              subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskId },
+              entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
+              subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskId },
               replicationId = replicationPairId
             },
             propertyLevel = AppMsg.ListPropertyLevels.ListPropVapp,
-            user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+            user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
           };
 
           var (procInfo, isOk) = new CVWebHandlerVMManagement().GetStreamingReplicationMonitors(msg, LoggedInUserId, CurrentLocaleId);
@@ -229,14 +226,14 @@ namespace GALLANIX.WebServer.Controllers
               {
                 siteInfo = new AppMsg.LiveSyncReplicationInfo
                 {
-                  subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskId },
-                  source = new CVEntitiesMsg.SubClientEntity()
+                  subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskId },
+                  source = new CvEntitiesMsg.SubClientEntity()
                   {
                     applicationId = applicationId,
                     instanceId = instanceId
                   }
                 },
-                user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+                user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
               };
               try
               {
@@ -264,55 +261,55 @@ namespace GALLANIX.WebServer.Controllers
           if (LSResponse.siteInfo == null)
             LSResponse.siteInfo = new List<AppMsg.LiveSyncReplicationInfo>();
 
-          foreach (var rci in VSAResponse.siteInfo)
+          foreach (var vsaInfo in VSAResponse.siteInfo)
           {
-            var val1 = new AppMsg.LiveSyncReplicationInfo
+            var liveSyncInfo = new AppMsg.LiveSyncReplicationInfo
             {
-              subTask = rci.subTask,
-              destination = new CVEntitiesMsg.SubClientEntity
+              subTask = vsaInfo.subTask,
+              destination = new CvEntitiesMsg.SubClientEntity
               {
-                clientId = rci.destinationInstance.clientId,
-                clientName = rci?.destinationInstance.clientName,
-                applicationId = rci.destinationInstance.applicationId,
-                appName = rci?.destinationInstance.appName,
-                instanceId = rci.destinationInstance.instanceId,
-                instanceName = rci?.destinationInstance?.instanceName
+                clientId = vsaInfo.destinationInstance.clientId,
+                clientName = vsaInfo?.destinationInstance.clientName,
+                applicationId = vsaInfo.destinationInstance.applicationId,
+                appName = vsaInfo?.destinationInstance.appName,
+                instanceId = vsaInfo.destinationInstance.instanceId,
+                instanceName = vsaInfo?.destinationInstance?.instanceName
               },
-              source = rci.entity,
-              lastBackupTime = rci.lastBackupTime,
-              lastSyncedBkpJob = rci.lastSyncedBkpJob,
-              lastRestoreTime = rci.lastRestoreTime,
-              status = rci.status,
-              SLAStatus = rci.SLAStatus,
-              replicationId = rci.replicationId,
-              failoverStatus = rci.FailoverStatus,
-              restoreSource = rci.sourceName,
-              BkpJobsToSync = rci.BkpJobsToSync,
-              VMReplInfoProperties = rci.VMReplInfoProperties, //keeping here to populate failback availability info in replication monitor
-              VMSyncedTillTime = rci.VMSyncedTillTime,
-              destinationGuid = rci.destinationGuid,
-              sourceGuid = rci.sourceGuid,
-              replicationGuid = rci.replicationGuid,
-              replicationTarget = rci.replicationTarget,
-              destinationName = rci.destinationName,
-              DRVendorType = rci.DRVendorType,
-              SourceVendorType = rci.SourceVendorType,
-              lastReplicationJobStatus = rci.vmLastReplicationJobStatus,
-              lastReplicationJobFailureReason = rci.vmLastReplicationJobFailureReason,
-              vmToolsinstalled = rci.vmToolsinstalled,
-              destProxy = rci.destProxy,
-              isFailbackAllowed = rci.isFailbackAllowed,
-              replicationGroup = rci.replicationGroup,
-              RPOSecs = rci.RPOSecs,
-              RPOBehindSecs = rci.RPOBehindSecs,
+              source = vsaInfo.entity,
+              lastBackupTime = vsaInfo.lastBackupTime,
+              lastSyncedBkpJob = vsaInfo.lastSyncedBkpJob,
+              lastRestoreTime = vsaInfo.lastRestoreTime,
+              status = vsaInfo.status,
+              SLAStatus = vsaInfo.SLAStatus,
+              replicationId = vsaInfo.replicationId,
+              failoverStatus = vsaInfo.FailoverStatus,
+              restoreSource = vsaInfo.sourceName,
+              BkpJobsToSync = vsaInfo.BkpJobsToSync,
+              VMReplInfoProperties = vsaInfo.VMReplInfoProperties, //keeping here to populate failback availability info in replication monitor
+              VMSyncedTillTime = vsaInfo.VMSyncedTillTime,
+              destinationGuid = vsaInfo.destinationGuid,
+              sourceGuid = vsaInfo.sourceGuid,
+              replicationGuid = vsaInfo.replicationGuid,
+              replicationTarget = vsaInfo.replicationTarget,
+              destinationName = vsaInfo.destinationName,
+              DRVendorType = vsaInfo.DRVendorType,
+              SourceVendorType = vsaInfo.SourceVendorType,
+              lastReplicationJobStatus = vsaInfo.vmLastReplicationJobStatus,
+              lastReplicationJobFailureReason = vsaInfo.vmLastReplicationJobFailureReason,
+              vmToolsinstalled = vsaInfo.vmToolsinstalled,
+              destProxy = vsaInfo.destProxy,
+              isFailbackAllowed = vsaInfo.isFailbackAllowed,
+              replicationGroup = vsaInfo.replicationGroup,
+              RPOSecs = vsaInfo.RPOSecs,
+              RPOBehindSecs = vsaInfo.RPOBehindSecs,
             };
-            if (rci?.associatedJobs != null && rci?.associatedJobs?.Count > 0)
+            if (vsaInfo?.associatedJobs != null && vsaInfo?.associatedJobs?.Count > 0)
             {
-              if (val1.associatedJobs == null)
-                val1.associatedJobs = new List<AppMsg.LivesyncAssociatedJob>();
-              val1.associatedJobs.AddRange(rci.associatedJobs);
+              if (liveSyncInfo.associatedJobs == null)
+                liveSyncInfo.associatedJobs = new List<AppMsg.LivesyncAssociatedJob>();
+              liveSyncInfo.associatedJobs.AddRange(vsaInfo.associatedJobs);
             }
-            LSResponse.siteInfo.Add(val1);
+            LSResponse.siteInfo.Add(liveSyncInfo);
           }
         }
         // Streaming always returns the merged LiveSync-shaped response, even when only VSA data
@@ -325,11 +322,11 @@ namespace GALLANIX.WebServer.Controllers
         // instructions.
         var msg = new BlockReplicationMsg.GetBlockReplicationInfoReq()
         {
-          localeID = (uint)(CurrentLocaleId),
+          localeID = (uint)CurrentLocaleId,
           siteInfo = new BlockReplicationMsg.BlockReplicationInfo
           {
             id = replicationPairId,
-            entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId },
+            entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId },
           }
         };
         result = service.GetContinousReplicationMonitors(msg);
@@ -337,7 +334,7 @@ namespace GALLANIX.WebServer.Controllers
       else
       {
         var message = "Replication type " + replicationType + " is not supported";
-        return StatusCode((int)HttpStatusCode.NotFound, new CVApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
+        return StatusCode((int)HttpStatusCode.NotFound, new ApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
       }
 
       return Ok(result);
@@ -389,12 +386,12 @@ namespace GALLANIX.WebServer.Controllers
           {
             siteInfo = new AppMsg.VSAReplicationInfo
             {
-              entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
-              subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskIdInteger },
+              entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId, instanceId = instanceId },
+              subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskIdInteger },
               replicationId = replicationPairId
             },
             propertyLevel = AppMsg.ListPropertyLevels.ListPropVapp,
-            user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+            user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
           };
 
           var (procInfo, isOk) = new CVWebHandlerVMManagement().GetStreamingReplicationMonitors(msg, LoggedInUserId, CurrentLocaleId);
@@ -419,14 +416,14 @@ namespace GALLANIX.WebServer.Controllers
               {
                 siteInfo = new AppMsg.LiveSyncReplicationInfo
                 {
-                  subTask = new CVEntitiesMsg.SubtaskEntity { taskId = taskIdInteger },
-                  source = new CVEntitiesMsg.SubClientEntity()
+                  subTask = new CvEntitiesMsg.SubtaskEntity { taskId = taskIdInteger },
+                  source = new CvEntitiesMsg.SubClientEntity()
                   {
                     applicationId = applicationId,
                     instanceId = instanceId
                   }
                 },
-                user = new CVEntitiesMsg.UserEntity { userId = LoggedInUserId }
+                user = new CvEntitiesMsg.UserEntity { userId = LoggedInUserId }
               };
               try
               {
@@ -453,57 +450,57 @@ namespace GALLANIX.WebServer.Controllers
           if (LSResponse.siteInfo == null)
             LSResponse.siteInfo = new List<AppMsg.LiveSyncReplicationInfo>();
 
-          foreach (var rci in VSAResponse.siteInfo)
+          foreach (var vsaInfo in VSAResponse.siteInfo)
           {
-            var val1 = new AppMsg.LiveSyncReplicationInfo
+            var liveSyncInfo = new AppMsg.LiveSyncReplicationInfo
             {
-              subTask = rci.subTask,
-              destination = new CVEntitiesMsg.SubClientEntity
+              subTask = vsaInfo.subTask,
+              destination = new CvEntitiesMsg.SubClientEntity
               {
-                clientId = rci.destinationInstance.clientId,
-                clientName = rci?.destinationInstance.clientName,
-                applicationId = rci.destinationInstance.applicationId,
-                appName = rci?.destinationInstance.appName,
-                instanceId = rci.destinationInstance.instanceId,
-                instanceName = rci?.destinationInstance?.instanceName
+                clientId = vsaInfo.destinationInstance.clientId,
+                clientName = vsaInfo?.destinationInstance.clientName,
+                applicationId = vsaInfo.destinationInstance.applicationId,
+                appName = vsaInfo?.destinationInstance.appName,
+                instanceId = vsaInfo.destinationInstance.instanceId,
+                instanceName = vsaInfo?.destinationInstance?.instanceName
               },
-              source = rci.entity,
-              lastBackupTime = rci.lastBackupTime,
-              lastSyncedBkpJob = rci.lastSyncedBkpJob,
-              lastRestoreTime = rci.lastRestoreTime,
-              status = rci.status,
-              SLAStatus = rci.SLAStatus,
-              replicationId = rci.replicationId,
-              failoverStatus = rci.FailoverStatus,
-              restoreSource = rci.sourceName,
-              BkpJobsToSync = rci.BkpJobsToSync,
-              VMReplInfoProperties = rci.VMReplInfoProperties, //keeping here to populate failback availability info in replication monitor
-              VMSyncedTillTime = rci.VMSyncedTillTime,
-              destinationGuid = rci.destinationGuid,
-              sourceGuid = rci.sourceGuid,
-              replicationGuid = rci.replicationGuid,
-              replicationTarget = rci.replicationTarget,
-              destinationName = rci.destinationName,
-              DRVendorType = rci.DRVendorType,
-              SourceVendorType = rci.SourceVendorType,
-              lastReplicationJobStatus = rci.vmLastReplicationJobStatus,
-              lastReplicationJobFailureReason = rci.vmLastReplicationJobFailureReason,
-              vmToolsinstalled = rci.vmToolsinstalled,
-              destProxy = rci.destProxy,
-              isFailbackAllowed = rci.isFailbackAllowed,
-              replicationGroup = rci.replicationGroup,
-              RPOSecs = rci.RPOSecs,
-              RPOBehindSecs = rci.RPOBehindSecs
+              source = vsaInfo.entity,
+              lastBackupTime = vsaInfo.lastBackupTime,
+              lastSyncedBkpJob = vsaInfo.lastSyncedBkpJob,
+              lastRestoreTime = vsaInfo.lastRestoreTime,
+              status = vsaInfo.status,
+              SLAStatus = vsaInfo.SLAStatus,
+              replicationId = vsaInfo.replicationId,
+              failoverStatus = vsaInfo.FailoverStatus,
+              restoreSource = vsaInfo.sourceName,
+              BkpJobsToSync = vsaInfo.BkpJobsToSync,
+              VMReplInfoProperties = vsaInfo.VMReplInfoProperties, //keeping here to populate failback availability info in replication monitor
+              VMSyncedTillTime = vsaInfo.VMSyncedTillTime,
+              destinationGuid = vsaInfo.destinationGuid,
+              sourceGuid = vsaInfo.sourceGuid,
+              replicationGuid = vsaInfo.replicationGuid,
+              replicationTarget = vsaInfo.replicationTarget,
+              destinationName = vsaInfo.destinationName,
+              DRVendorType = vsaInfo.DRVendorType,
+              SourceVendorType = vsaInfo.SourceVendorType,
+              lastReplicationJobStatus = vsaInfo.vmLastReplicationJobStatus,
+              lastReplicationJobFailureReason = vsaInfo.vmLastReplicationJobFailureReason,
+              vmToolsinstalled = vsaInfo.vmToolsinstalled,
+              destProxy = vsaInfo.destProxy,
+              isFailbackAllowed = vsaInfo.isFailbackAllowed,
+              replicationGroup = vsaInfo.replicationGroup,
+              RPOSecs = vsaInfo.RPOSecs,
+              RPOBehindSecs = vsaInfo.RPOBehindSecs
             };
             // Associated jobs are copied only when present and non-empty; otherwise the row keeps
             // no job list.
-            if (rci?.associatedJobs != null && rci?.associatedJobs?.Count > 0)
+            if (vsaInfo?.associatedJobs != null && vsaInfo?.associatedJobs?.Count > 0)
             {
-              if (val1.associatedJobs == null)
-                val1.associatedJobs = new List<AppMsg.LivesyncAssociatedJob>();
-              val1.associatedJobs.AddRange(rci.associatedJobs);
+              if (liveSyncInfo.associatedJobs == null)
+                liveSyncInfo.associatedJobs = new List<AppMsg.LivesyncAssociatedJob>();
+              liveSyncInfo.associatedJobs.AddRange(vsaInfo.associatedJobs);
             }
-            LSResponse.siteInfo.Add(val1);
+            LSResponse.siteInfo.Add(liveSyncInfo);
           }
         }
         // A response with no siteInfo yields no rows rather than failing.
@@ -514,7 +511,7 @@ namespace GALLANIX.WebServer.Controllers
           repDetail.srcClient = lsInfo.source;
           // The source GUID is set on the object that was just assigned from lsInfo.source.
           repDetail.srcClient.clientGUID = lsInfo.sourceGuid;
-          CVEntitiesMsg.SubClientEntity destClient = new CVEntitiesMsg.SubClientEntity();
+          CvEntitiesMsg.SubClientEntity destClient = new CvEntitiesMsg.SubClientEntity();
           destClient.clientName = lsInfo.destinationName;
           destClient.clientGUID = lsInfo.destinationGuid;
           repDetail.destClient = destClient;
@@ -585,11 +582,11 @@ namespace GALLANIX.WebServer.Controllers
 
         var msg = new BlockReplicationMsg.GetBlockReplicationInfoReq()
         {
-          localeID = (uint)(CurrentLocaleId),
+          localeID = (uint)CurrentLocaleId,
           siteInfo = new BlockReplicationMsg.BlockReplicationInfo
           {
             id = replicationPairId,
-            entity = new CVEntitiesMsg.SubClientEntity { subclientId = subclientId },
+            entity = new CvEntitiesMsg.SubClientEntity { subclientId = subclientId },
           }
         };
         var result = service.GetContinousReplicationMonitors(msg);
@@ -599,8 +596,8 @@ namespace GALLANIX.WebServer.Controllers
         {
           TMMsgMsg.ReplicationMonitorDetails repDetail = new TMMsgMsg.ReplicationMonitorDetails();
           TMMsgMsg.ReplicationPairStatus repPairStatus = new TMMsgMsg.ReplicationPairStatus();
-          CVEntitiesMsg.SubClientEntity srcClient = new CVEntitiesMsg.SubClientEntity();
-          CVEntitiesMsg.SubClientEntity destClient = new CVEntitiesMsg.SubClientEntity();
+          CvEntitiesMsg.SubClientEntity srcClient = new CvEntitiesMsg.SubClientEntity();
+          CvEntitiesMsg.SubClientEntity destClient = new CvEntitiesMsg.SubClientEntity();
           srcClient.clientId = BLRInfo.srcClientId;
           srcClient.clientName = BLRInfo.sourceName;
           destClient.clientId = BLRInfo.destClientId;
@@ -635,7 +632,7 @@ namespace GALLANIX.WebServer.Controllers
       else if (replicationGroupType != TMMsgMsg.ReplicationType.VmReplication)
       {
         var message = "Invalid applicationId or replicationtype";
-        return StatusCode((int)HttpStatusCode.NotFound, new CVApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
+        return StatusCode((int)HttpStatusCode.NotFound, new ApiMsg.GenericResp() { errorCode = -1, errorMessage = message });
       }
 
       replResponse.repMonitorDetails = listRepMonitorDetails;
@@ -834,7 +831,7 @@ namespace GALLANIX.WebServer.Controllers
         // An unsupported type is logged at Notice level before the 404 is returned.
         Logger.Write(Severity.Notice, reason);
 
-        return NotFound(new CVApiMsg.GenericResp() { errorCode = -1, errorMessage = reason });
+        return NotFound(new ApiMsg.GenericResp() { errorCode = -1, errorMessage = reason });
       }
 
       return Ok(result);
@@ -866,7 +863,7 @@ namespace GALLANIX.WebServer.Controllers
       }
       else
       {
-        return NotFound(new CVApiMsg.GenericResp()
+        return NotFound(new ApiMsg.GenericResp()
         {
           errorCode = 2,
           errorMessage = $"DROrchestrationType {request.operationType} is not supported"
@@ -1013,7 +1010,7 @@ namespace GALLANIX.WebServer.Controllers
     }
 
     [HttpPost("Replications/RPStore")]
-    public IActionResult PerformReplicationStoreOperation([FromBody] EVGUIMsg.RPStoreLibraryReq req)
+    public IActionResult PerformReplicationStoreOperation([FromBody] EVGuiMsg.RPStoreLibraryReq req)
     {
       var op = new CVWebHandlerVMManagement();
       var procInfo = op.PerformReplicationStoreOperation(req);
@@ -1062,18 +1059,18 @@ namespace GALLANIX.WebServer.Controllers
         Logger.Write(Severity.Info, $"User Provided client Id: {clientId}");
       }
 
-      var msg = new CVApiMsg.GetArrayReplicationEntities()
+      var msg = new ApiMsg.GetArrayReplicationEntities()
       {
         copyId = copyId,
-        subclient = new CVEntitiesMsg.SubClientEntity() { subclientId = appGroupId },
-        processinginstructioninfo = new CVEntitiesMsg.ProcessingInstructionInfo()
+        subclient = new CvEntitiesMsg.SubClientEntity() { subclientId = appGroupId },
+        processinginstructioninfo = new CvEntitiesMsg.ProcessingInstructionInfo()
         {
-          user = new CVEntitiesMsg.UserEntity
+          user = new CvEntitiesMsg.UserEntity
           {
             userId = LoggedInUserId
           }
         },
-        source = new CVEntitiesMsg.ClientEntity() { clientId = clientId }
+        source = new CvEntitiesMsg.ClientEntity() { clientId = clientId }
       };
 
       var service = provider.GetService<IVirtualizationDbContext>();
@@ -1083,7 +1080,7 @@ namespace GALLANIX.WebServer.Controllers
     }
 
     [HttpPost("Replications/Groups")]
-    public IActionResult CreateReplicationGroups([FromBody] EVGUIMsg.SetBlockLevelReplicationRequest req)
+    public IActionResult CreateReplicationGroups([FromBody] EVGuiMsg.SetBlockLevelReplicationRequest req)
     {
       var op = new CVWebHandlerVMManagement();
       var result = op.CreateContinuousReplicationGroup(req);
@@ -1175,13 +1172,12 @@ namespace GALLANIX.WebServer.Controllers
       else if (true == replicationType.Equals("continuous", StringComparison.OrdinalIgnoreCase) && updateMessage.IndexOf("BlockReplication_SetBlockReplicationInfoReq", StringComparison.CurrentCultureIgnoreCase) != -1)
       {
         BlockReplicationMsg.SetBlockReplicationInfoReq request = XMLDecoder.ReadXml(updateMessage, new BlockReplicationMsg.SetBlockReplicationInfoReq()) as BlockReplicationMsg.SetBlockReplicationInfoReq;
-        var (procInfoReturn, isOk) = op.UpdateContinuousReplicationMonitors(request, LoggedInUserId, CurrentLocaleId);
-        procInfo = procInfoReturn;
+        (procInfo, _) = op.UpdateContinuousReplicationMonitors(request, LoggedInUserId, CurrentLocaleId);
       }
       else
       {
         // A type mismatch and a message mismatch both produce this same 404, with errorCode 2.
-        return NotFound(new CVApiMsg.GenericResp()
+        return NotFound(new ApiMsg.GenericResp()
         {
           errorCode = 2,
           errorMessage = $"Unsupported replication type " + replicationType
@@ -1208,12 +1204,11 @@ namespace GALLANIX.WebServer.Controllers
       if (true == replicationType.Equals("continuous", StringComparison.OrdinalIgnoreCase) && updateMessage.IndexOf("BlockReplication_BLRUpdateRecoveryOptionsReq", StringComparison.CurrentCultureIgnoreCase) != -1)
       {
         BlockReplicationMsg.BLRUpdateRecoveryOptionsReq request = XMLDecoder.ReadXml(updateMessage, new BlockReplicationMsg.BLRUpdateRecoveryOptionsReq()) as BlockReplicationMsg.BLRUpdateRecoveryOptionsReq;
-        var (procInfoReturn, isOk) = op.UpdateReplicationMonitorRecoveryOptions(request, LoggedInUserId, CurrentLocaleId);
-        procInfo = procInfoReturn;
+        (procInfo, _) = op.UpdateReplicationMonitorRecoveryOptions(request, LoggedInUserId, CurrentLocaleId);
       }
       else
       {
-        return NotFound(new CVApiMsg.GenericResp()
+        return NotFound(new ApiMsg.GenericResp()
         {
           errorCode = 2,
           errorMessage = $"Unsupported replication type " + replicationType
@@ -1227,19 +1222,19 @@ namespace GALLANIX.WebServer.Controllers
     {
       var keyType = GetConvertHeaderValue<string>(key, "GetMsgTypeFromHeader");
 
-      var type = keyType.IndexOf("application/xml", StringComparison.InvariantCultureIgnoreCase);
-      var type1 = keyType.IndexOf("application/json", StringComparison.InvariantCultureIgnoreCase);
+      var xmlPosition = keyType.IndexOf("application/xml", StringComparison.InvariantCultureIgnoreCase);
+      var jsonPosition = keyType.IndexOf(DeploymentConstants.ContentTypeJSON, StringComparison.InvariantCultureIgnoreCase);
 
       // A media type that is absent from the header is moved to Int32.MaxValue, so it always loses
       // the comparison below. For "application/json; charset=utf-8", JSON is at 0 and XML at
       // MaxValue, which gives JsonType.
-      type = type == -1 ? Int32.MaxValue : type;
-      type1 = type1 == -1 ? Int32.MaxValue : type1;
+      xmlPosition = xmlPosition == -1 ? Int32.MaxValue : xmlPosition;
+      jsonPosition = jsonPosition == -1 ? Int32.MaxValue : jsonPosition;
 
       // XML wins ties. The only possible tie is when both types are absent (both MaxValue), so a
       // missing or unrecognised Content-Type is treated as XML. When both types appear, the one
       // that comes first in the header wins.
-      if (type1 >= type)
+      if (jsonPosition >= xmlPosition)
         return CVControllerBase.ContentMessageType.XmlType;
 
       return CVControllerBase.ContentMessageType.JsonType;
