@@ -39,7 +39,7 @@ namespace GALLANIX.WebServer.Controllers
             WebSessionInfo.GetLoggedInUserInfo(out sessionId, out LoggedInUserId, out userName);
             // The locale is captured at construction and passed to each handler call, so responses
             // are localized for the session's locale.
-            CurrentLocaleId = (int)WebSessionInfo.LocaleId;
+            CurrentLocaleId = WebSessionInfo.LocaleId;
 
             vmManagement = new CVWebHandlerVMManagement();
         }
@@ -551,10 +551,9 @@ namespace GALLANIX.WebServer.Controllers
         [NonAction]
         public AppMsg.VMStatusInfo ParseVMStatusInfo(AppMsg.VMStatusInfoResp vMStatusInfoResp, string vmGUID)
         {
-            AppMsg.VMStatusInfo vMStatusInfo = new();
             // Only the first entry is used, or null for an empty list. The guid is then set to the
             // guid the caller asked for, and this changes the object held in the response list.
-            vMStatusInfo = vMStatusInfoResp.vmStatusInfoList?.Count > 0 ? vMStatusInfoResp.vmStatusInfoList[0] : null;
+            AppMsg.VMStatusInfo vMStatusInfo = vMStatusInfoResp.vmStatusInfoList?.Count > 0 ? vMStatusInfoResp.vmStatusInfoList[0] : null;
             if (vMStatusInfo != null) vMStatusInfo.strGUID = vmGUID;
             return vMStatusInfo;
         }
@@ -578,9 +577,7 @@ namespace GALLANIX.WebServer.Controllers
         [NonAction]
         public IdaMsg.VMAllocationPolicy GetVMPolicyDetails(string policyName, int userId)
         {
-            IdaMsg.GetVMPolicyResp vMPolicyResponse = new();
-
-            vMPolicyResponse = vmManagement.GetVMPolicyList(this.CreateVMPolicyReq(userId, 0, policyName), userId);
+            IdaMsg.GetVMPolicyResp vMPolicyResponse = vmManagement.GetVMPolicyList(this.CreateVMPolicyReq(userId, 0, policyName), userId);
 
             if (vMPolicyResponse == null || (vMPolicyResponse.iserrorRespSet) || (!vMPolicyResponse.ispolicySet || vMPolicyResponse.policy.Count == 0))
             {

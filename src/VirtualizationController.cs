@@ -35,7 +35,7 @@ namespace GALLANIX.WebServer.Controllers
             // on to every handler call below.
             WebSessionInfo.GetLoggedInUserInfo(out sessionId, out userId, out userName);
             this.LoggedInUserId = userId;
-            this.CurrentLocaleId = (int)WebSessionInfo.LocaleId;
+            this.CurrentLocaleId = WebSessionInfo.LocaleId;
         }
 
         #region Virtualization 
@@ -105,10 +105,9 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("/v2/vsa/replicationgroup/{replicationGroupId}/disable")]
         public IActionResult DisableReplicationGroup(int replicationGroupId)
         {
-            object resp = new Object();
             // The disable, enable, delete and run-now routes differ only in the TaskOpType they
             // pass for the same replication group id.
-            resp = new CVWebHandlerVMManagement().PerformReplicationGroupOperation(TMMsgMsg.TaskOpType.taskOpDisable, replicationGroupId, this.LoggedInUserId, this.CurrentLocaleId);
+            var resp = new CVWebHandlerVMManagement().PerformReplicationGroupOperation(TMMsgMsg.TaskOpType.taskOpDisable, replicationGroupId, this.LoggedInUserId, this.CurrentLocaleId);
             return Ok(resp);
         }
         
@@ -144,12 +143,11 @@ namespace GALLANIX.WebServer.Controllers
         public IActionResult RecoverVMGroup(int vmGroupId, [FromBody][AllowNull] ApiMsg.VMRestoreReq vMRestoreReq = null)
         {
             CVWebHandlerVMManagement vMWebHandler = new CVWebHandlerVMManagement();
-            var resp = new object();
             NameValueCollection queryParams = new NameValueCollection();
             // Out-of-place recovery of a group always marks the request as a disk browse. The VM
             // guid argument is null, so the group id selects what gets restored.
             queryParams.Add("vsDiskBrowse", "true");
-            resp = vMWebHandler.PerformFullVMRestoreOutplace(vMRestoreReq, queryParams, null, vmGroupId);
+            var resp = vMWebHandler.PerformFullVMRestoreOutplace(vMRestoreReq, queryParams, null, vmGroupId);
             return Ok(resp);
         }
 
@@ -163,7 +161,7 @@ namespace GALLANIX.WebServer.Controllers
             // values are accepted but never copied into the request.
             var getJobReq = new JobManagerMsg.JobGetIndexInfoReq()
             {
-                jobId = (long)jobId,
+                jobId = jobId,
                 getBackupCopyInfo = true
             };
             var responseData = new CVJob().GetVSABackupCopyStatusHandler(getJobReq, this.LoggedInUserId, this.CurrentLocaleId);
@@ -224,8 +222,6 @@ namespace GALLANIX.WebServer.Controllers
             object resp = null;
             try
             {
-                AppMsg.VMStatusInfoResp response = new AppMsg.VMStatusInfoResp();
-
                 int pseudoClientId = 0;
                 int instanceId = 0;
                 Int64 fromTime = 0;
@@ -320,12 +316,10 @@ namespace GALLANIX.WebServer.Controllers
                             // 'GetEntityCacheFilterParams' will return 'filters'
                             this.Logger.Write(Severity.Audit, string.Format("Found [{0}] cache based parametes in VM request. Rerouting to cache.", filters.Count));
 
-                            (AppMsg.VMStatusInfoResp resp1, bool status1) = new CVWebHandlerVMManagement().GetVMStatusInfo(vendorIdFilter, filters);
-
-                            vmStateInfoResp = resp1;
+                            (vmStateInfoResp, bool cacheSucceeded) = new CVWebHandlerVMManagement().GetVMStatusInfo(vendorIdFilter, filters);
 
                             // Found entity in cache => non-NULL AND status is OK
-                            if (status1 && vmStateInfoResp != null) { resp = vmStateInfoResp; return Ok(resp); }
+                            if (cacheSucceeded && vmStateInfoResp != null) { resp = vmStateInfoResp; return Ok(resp); }
                         }
                         // No result found => cache not enabled / no entity in cache / cache communication error => go to DB
                         bool succeeded;
@@ -344,8 +338,7 @@ namespace GALLANIX.WebServer.Controllers
                     {
                         this.Logger.Write(Severity.Trace, string.Format("Getting vm info for pseudo client [{0}], subclient [{1}], property level [{2}], status [{3}], time range [{4}]-[{5}]. Processing...",
                                                                         pseudoClientId, instanceId, propertyLevel, status, fromTime, toTime));
-                        (AppMsg.VMStatusInfoResp resp1, bool succeeded) = new CVWebHandlerVMManagement().GetVMStatusInfo(pseudoClientId, instanceId, propertyLevel, status, fromTime, toTime, includeDeleted, referCurrentState);
-                        resp = resp1;
+                        (resp, bool succeeded) = new CVWebHandlerVMManagement().GetVMStatusInfo(pseudoClientId, instanceId, propertyLevel, status, fromTime, toTime, includeDeleted, referCurrentState);
                         if(succeeded == false)
                         {
                             return StatusCode(500, resp);
@@ -605,7 +598,7 @@ namespace GALLANIX.WebServer.Controllers
             
             // Get instance info
             Logger.Write(Severity.Audit, "Getting Instance information");
-            var response0 = (AppMsg.GetInstancePropertiesResponse)new CVWebHandlerInstance().GetAllInstances(association, this.LoggedInUserId, this.CurrentLocaleId, 1);
+            var instancesResponse = (AppMsg.GetInstancePropertiesResponse)new CVWebHandlerInstance().GetAllInstances(association, this.LoggedInUserId, this.CurrentLocaleId, 1);
             
             // forceDelete is passed straight to the delete call.
             return Ok(new CVClient().DeleteClientEx(association, this.LoggedInUserId, this.CurrentLocaleId,forceDelete));
@@ -1043,14 +1036,14 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("v2/vsa/vm/{vmGUID}/recover")]
         public IActionResult PerformFullVMRestore(string vmGuid, [FromBody][AllowNull] ApiMsg.VMRestoreReq vMRestoreReq = null)
         {
-            var resp = new object();
+            object resp;
             CVWebHandlerVMManagement vMWebHandler = new CVWebHandlerVMManagement();
             
             bool inPlaceRestore = true;
             if(vMRestoreReq != null)
             {
                 // For a full restore, a body without inPlaceRestore restores in place.
-                inPlaceRestore = vMRestoreReq?.inPlaceRestore == null ? true : (bool)vMRestoreReq?.inPlaceRestore;
+                inPlaceRestore = vMRestoreReq.inPlaceRestore ?? true;
             }
             else
             {
@@ -1081,14 +1074,14 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("v2/vsa/vm/{vmGuid}/recoverfile")]     
         public IActionResult PerformVMFileLevelRestore(string vmGuid, [FromBody][AllowNull] ApiMsg.VMRestoreReq vMRestoreReq = null)
         {
-            var resp = new object();
+            object resp;
             CVWebHandlerVMManagement vMWebHandler = new CVWebHandlerVMManagement();
             bool inPlaceRestore = true;
             if (vMRestoreReq != null)
             {
                 // For file-level restore, a body without inPlaceRestore means out of place. With
                 // no body at all, the default stays in place and a null request is passed on.
-                inPlaceRestore = vMRestoreReq?.inPlaceRestore == null ? false : (bool)vMRestoreReq?.inPlaceRestore;
+                inPlaceRestore = vMRestoreReq.inPlaceRestore ?? false;
             }
             if (inPlaceRestore)
             {
@@ -1142,8 +1135,8 @@ namespace GALLANIX.WebServer.Controllers
             bool filterAdminClient = GetConvertParameter<bool>("filterAdminClient", false);
             // The integer is mapped to its enum name and parsed back. A value with no defined
             // member gives a null name, and Enum.Parse then throws.
-            var vendorName = (CommonMsg.VSVendor)Enum.Parse(typeof(CommonMsg.VSVendor), Enum.GetName(typeof(CommonMsg.VSVendor), vendor));
-            return Ok(new CVWebHandlerVMManagement().GetVSPseudoClientsForPermission(permissionId, vendorName, filterAdminClient));
+            var vsVendor = (CommonMsg.VSVendor)Enum.Parse(typeof(CommonMsg.VSVendor), Enum.GetName(typeof(CommonMsg.VSVendor), vendor));
+            return Ok(new CVWebHandlerVMManagement().GetVSPseudoClientsForPermission(permissionId, vsVendor, filterAdminClient));
         }
 
         [HttpPut("RecoveryPoint/Extend")]
@@ -1180,16 +1173,15 @@ namespace GALLANIX.WebServer.Controllers
                 this.Logger.Write(Severity.Audit, string.Format("Found [{0}] cache based parametes in subclient request. Rerouting to cache.", filters.Count));
             }
             var response = new CVSubclient().GetAllSubclientsForClient(request, this.LoggedInUserId, this.CurrentLocaleId, filters);
-            List<AppMsg.SubClientInfo> subclientProperties = new List<AppMsg.SubClientInfo>();
-            subclientProperties = response.subClientProperties;
+            List<AppMsg.SubClientInfo> subclientProperties = response.subClientProperties;
             List<AppMsg.GetSubClientPropertiesResponse> subClientPropertiesResponse = new List<AppMsg.GetSubClientPropertiesResponse>();
             // Each subclient causes one more properties call, so the cost grows with the number of
             // subclients.
             foreach (AppMsg.SubClientInfo client in subclientProperties)
             {
                 int id = client.subClientEntity.subclientId;
-                AppMsg.Associations association1 = base.GetConvertedAssociation(CvEntitiesMsg.EntityType.subclient, id.ToString());
-                AppMsg.GetSubClientPropertiesResponse getSubClientPropertiesResponse = new CVSubclient().GetSubclientProperties(association1, LoggedInUserId, this.CurrentLocaleId);
+                AppMsg.Associations subclientAssociation = base.GetConvertedAssociation(CvEntitiesMsg.EntityType.subclient, id.ToString());
+                AppMsg.GetSubClientPropertiesResponse getSubClientPropertiesResponse = new CVSubclient().GetSubclientProperties(subclientAssociation, LoggedInUserId, this.CurrentLocaleId);
                 subClientPropertiesResponse.Add(getSubClientPropertiesResponse);
             }
             return Ok(new CVWebHandlerVMManagement().GetVCloudHypervisorContent(subClientPropertiesResponse));
